@@ -159,7 +159,7 @@ public sealed class MatchEngine
                 Require(body.Actor == team.Demon && State.Phase == MatchPhase.Loading && !round.Launched, "Launch is not allowed.");
                 Require(State.Teams.Values.All(t => t.Prepared), "Both hosts must finish preparing.");
                 round.Launched = true;
-                foreach (var target in State.Teams.Keys) AddDelivery(target, DeliveryKind.Launch, message.EventId);
+                foreach (var recipient in State.Teams.Keys) AddDelivery(recipient, DeliveryKind.Launch, message.EventId);
                 break;
             case CommandKind.Generation:
                 // Team A is the reference and publishes the manifest once per round. Only B

@@ -47,8 +47,8 @@ public sealed class MatchOptions
 
     public List<ProductDefinition> Products { get; set; } = new()
     {
-        new() { Id = "crawler",  Name = "Thumper (interieur)",  Kind = ProductKind.Monster, Price = 120, CooldownSeconds = 30, EnemyType = "Crawler" },
-        new() { Id = "dog",      Name = "Eyeless dog (exterieur)", Kind = ProductKind.Monster, Price = 180, CooldownSeconds = 45, EnemyType = "MouthDog", Outside = true },
+        new() { Id = "crawler",  Name = "Thumper (interieur)",  Kind = ProductKind.Supplies, Price = 120, CooldownSeconds = 30, EnemyType = "Crawler" },
+        new() { Id = "dog",      Name = "Eyeless dog (exterieur)", Kind = ProductKind.Supplies, Price = 180, CooldownSeconds = 45, EnemyType = "MouthDog", Outside = true },
         new() { Id = "stamina",  Name = "Stamina permanente",    Kind = ProductKind.PermanentStamina, Price = 80, CooldownSeconds = 10, Magnitude = 1.2f, LimitPerRound = 2 },
         new() { Id = "boost",    Name = "Stamina temporaire",    Kind = ProductKind.TemporaryStamina, Price = 40, DurationSeconds = 60, CooldownSeconds = 60, Magnitude = 1.5f },
         new() { Id = "revive",   Name = "Reanimation",           Kind = ProductKind.Revive, Price = 200, CooldownSeconds = 60, LimitPerRound = 2 },
@@ -106,7 +106,7 @@ public sealed class MatchOptions
             Products.Any(p => string.IsNullOrWhiteSpace(p.Id) || p.Price < 0 || p.CooldownSeconds < 0 ||
                               p.DurationSeconds < 0 || p.LimitPerRound <= 0 ||
                               float.IsNaN(p.Magnitude) || float.IsInfinity(p.Magnitude) || p.Magnitude < 1f ||
-                              (p.Kind == ProductKind.Monster && string.IsNullOrWhiteSpace(p.EnemyType)) ||
+                              (p.Kind == ProductKind.Supplies && string.IsNullOrWhiteSpace(p.EnemyType)) ||
                               (p.Kind == ProductKind.TemporaryStamina && p.DurationSeconds == 0)))
             throw new ArgumentException("Invalid shop configuration.");
     }
