@@ -66,8 +66,8 @@ internal sealed class DemonMenu : IDisposable
                 Header();
                 if (state.Practice) Practice();
                 else if (_page == 1) Crew(); else if (_page == 2) Journal();
-                else if (View!.Phase == MatchPhase.Results && View.Results != null) Results();
-                else if (View.Phase == MatchPhase.MoonSelection) Moons();
+                else if (View!.Phase == MatchPhase.Finished && View.Results != null) Results();
+                else if (View.Phase == MatchPhase.Selection) Moons();
                 else Arsenal();
             }
             Footer();
@@ -249,12 +249,12 @@ internal sealed class DemonMenu : IDisposable
             {
                 primaryLabel = "Valider mon équipe"; primaryCommand = "dvd ready"; primaryEnabled = View.Players.Count >= 2;
             }
-            else if (View.Phase == MatchPhase.LoadingVessel)
+            else if (View.Phase == MatchPhase.Loading)
             {
                 primaryLabel = View.CanLaunch ? "Lancer la manche" : "Préparation en cours";
                 primaryCommand = "dvd launch"; primaryEnabled = View.CanLaunch;
             }
-            else if (View.Phase == MatchPhase.RoundInProgress)
+            else if (View.Phase == MatchPhase.Playing)
             {
                 primaryLabel = View.FinishedOwnRound ? "Manche terminée" : "Faire décoller le vaisseau";
                 primaryCommand = "dvd leave"; primaryEnabled = !View.FinishedOwnRound;
@@ -268,15 +268,15 @@ internal sealed class DemonMenu : IDisposable
     /// <summary>
     /// A fault overrides the phase. A missing view falls through to "Connexion en cours".
     /// </summary>
-    private string Phase() => _state.Faulted ? "Match interrompu" : View?.Phase switch { MatchPhase.Lobby => "Rassemblement", MatchPhase.MoonSelection => "Sélection de lune", MatchPhase.LoadingVessel => "Préparation du départ", MatchPhase.RoundInProgress => View!.FinishedOwnRound ? "Manche terminée" : "Manche en cours", MatchPhase.Results => "Match terminé", _ => "Connexion en cours" };
+    private string Phase() => _state.Faulted ? "Match interrompu" : View?.Phase switch { MatchPhase.Lobby => "Rassemblement", MatchPhase.Selection => "Sélection de lune", MatchPhase.Loading => "Préparation du départ", MatchPhase.Playing => View!.FinishedOwnRound ? "Manche terminée" : "Manche en cours", MatchPhase.Finished => "Match terminé", _ => "Connexion en cours" };
 
     private void Header()
     {
         // The title follows the same precedence as the page dispatch in Draw: practice, then the
         // chosen tab, then results, moon selection and finally the arsenal.
-        var heading = _state.Practice ? "Votre terrain de test" : _page == 1 ? "Votre équipage" : _page == 2 ? "Le journal des opérations" : View!.Phase == MatchPhase.Results ? "Le verdict" : View.Phase == MatchPhase.MoonSelection ? "Choisissez votre terrain" : "L’arsenal du démon";
+        var heading = _state.Practice ? "Votre terrain de test" : _page == 1 ? "Votre équipage" : _page == 2 ? "Le journal des opérations" : View!.Phase == MatchPhase.Finished ? "Le verdict" : View.Phase == MatchPhase.Selection ? "Choisissez votre terrain" : "L’arsenal du démon";
         Text(new(Left, 28, 700, 42), heading, 31, White, true);
-        Text(new(Left, 77, 760, 24), _state.Practice ? "Un joueur, deux rôles, sans coordinateur." : _page == 1 ? "Un même objectif. Chacun son rôle." : _page == 2 ? "Vos dépenses, sans les résultats des attaques adverses." : View!.Phase == MatchPhase.Results ? "Trois manches. Le score complet est révélé." : View.Phase == MatchPhase.MoonSelection ? "Bannissez, choisissez, puis préparez votre descente." : "Transformez vos offrandes en avantage.", 15, Muted);
+        Text(new(Left, 77, 760, 24), _state.Practice ? "Un joueur, deux rôles, sans coordinateur." : _page == 1 ? "Un même objectif. Chacun son rôle." : _page == 2 ? "Vos dépenses, sans les résultats des attaques adverses." : View!.Phase == MatchPhase.Finished ? "Trois manches. Le score complet est révélé." : View.Phase == MatchPhase.Selection ? "Bannissez, choisissez, puis préparez votre descente." : "Transformez vos offrandes en avantage.", 15, Muted);
         Fill(new(Left, 119, ContentWidth, 78), Card, 10);
         RowText(new(260, 130, 190, 18), "CRÉDITS DISPONIBLES", 10, Muted, true);
         RowText(new(259, 149, 190, 40), View!.Credits.ToString("N0"), 30, Green, true);
@@ -307,7 +307,7 @@ internal sealed class DemonMenu : IDisposable
         for (var i = 0; i < categories.Length; i++)
             if (Button(new(Left + i * 164, 215, 152, 36), categories[i], _category == i ? Tint(Green, .15f) : Card, _category == i ? Green : Muted, true, 13)) { _category = i; _shopScroll = Vector2.zero; }
         // Category 0 shows only summons, 1 only support items, and 2 the whole catalogue.
-        var shop = View!.Shop.Where(product => _category == 2 || (_category == 0 ? product.Kind == ProductKind.MonsterLure : product.Kind != ProductKind.MonsterLure)).ToList();
+        var shop = View!.Shop.Where(product => _category == 2 || (_category == 0 ? product.Kind == ProductKind.Supplies : product.Kind != ProductKind.Supplies)).ToList();
         var top = 270f;
         // Support items need an ally, so every tab except summons shows the picker and pushes the
         // grid down 50 units.
@@ -375,7 +375,7 @@ internal sealed class DemonMenu : IDisposable
     }
     private void Product(Rect card, ProductDefinition product)
     {
-        var invocation = product.Kind == ProductKind.MonsterLure;
+        var invocation = product.Kind == ProductKind.Supplies;
         var permanent = product.Kind == ProductKind.TeleporterRetention;
         var accent = invocation ? Orange : Green;
         Fill(card, Card, 10); Fill(new(card.x, card.y + 18, 3, 32), accent, 2);
@@ -404,7 +404,7 @@ internal sealed class DemonMenu : IDisposable
         if (!_state.IsDemon) return "Réservé au démon";
         if (_state.Faulted) return "Match interrompu";
         if (!_state.Connected) return "Connexion en attente";
-        if (View!.Phase != MatchPhase.RoundInProgress) return "Disponible en manche";
+        if (View!.Phase != MatchPhase.Playing) return "Disponible en manche";
         if (View.FinishedOwnRound) return "Manche terminée";
         if (Time.unscaledTime < _busyUntil) return "Demande envoyée…";
         if (bought >= product.LimitPerRound) return "Limite atteinte";
@@ -416,7 +416,7 @@ internal sealed class DemonMenu : IDisposable
         if (unavailable > 0) return "Recharge · " + Math.Ceiling(unavailable) + "s";
         // With a price of 300 and 120 credits, the label reads "180 CR manquants".
         if (View.Credits < product.Price) return (product.Price - View.Credits) + " CR manquants";
-        if (product.Kind is not (ProductKind.MonsterLure or ProductKind.TeleporterRetention) && _target == null) return "Choisir un allié";
+        if (product.Kind is not (ProductKind.Supplies or ProductKind.TeleporterRetention) && _target == null) return "Choisir un allié";
         // Only a confirmed death allows a revive. An unknown (null) state blocks it too. The
         // target is non-null here because revive is not one of the kinds exempted from the ally
         // check above.
@@ -429,9 +429,9 @@ internal sealed class DemonMenu : IDisposable
     private static string ProductName(ProductDefinition product) => product.Id switch { "crawler" => "Thumper", "dog" => "Eyeless Dog", "stamina" => "Endurance", "boost" => "Montée d’adrénaline", "revive" => "Seconde chance", "teleporter" => "Téléporteur amélioré", _ => product.Name };
     private static string Description(ProductDefinition product) => product.Kind switch
     {
-        ProductKind.MonsterLure => product.Outside ? "Une invocation envoyée à l’extérieur, dans la partie adverse." : "Une invocation envoyée dans l’installation adverse.",
-        ProductKind.PermanentHealthBoost => $"+{Math.Round((product.Magnitude - 1) * 100)} % d’endurance. Amélioration conservée entre les manches.",
-        ProductKind.TemporaryHealthBoost => $"+{Math.Round((product.Magnitude - 1) * 100)} % d’endurance pendant {product.DurationSeconds} secondes.",
+        ProductKind.Supplies => product.Outside ? "Une invocation envoyée à l’extérieur, dans la partie adverse." : "Une invocation envoyée dans l’installation adverse.",
+        ProductKind.PermanentStamina => $"+{Math.Round((product.Magnitude - 1) * 100)} % d’endurance. Amélioration conservée entre les manches.",
+        ProductKind.TemporaryStamina => $"+{Math.Round((product.Magnitude - 1) * 100)} % d’endurance pendant {product.DurationSeconds} secondes.",
         ProductKind.Revive => "Réanime un allié mort et le ramène au vaisseau.",
         ProductKind.TeleporterRetention => "Conserve les objets transportés lors du retour au vaisseau.",
         _ => product.Name
@@ -460,7 +460,7 @@ internal sealed class DemonMenu : IDisposable
             Badge(new(x + 18, y + 94, 125, 25), dead == true ? "HORS COMBAT" : dead == false ? "EN VIE" : "EN ATTENTE", dead == true ? Orange : Green);
             var items = View.Upgrades.Where(upgrade => upgrade.Target == player.Id).ToList();
             // Every upgrade other than the permanent boost is labelled as active adrenaline.
-            Text(new(x + 18, y + 136, 370, 19), items.Count == 0 ? "Aucune amélioration active" : string.Join("  ·  ", items.Select(upgrade => upgrade.Kind == ProductKind.PermanentHealthBoost ? "Endurance permanente" : "Adrénaline active")), 12, Muted);
+            Text(new(x + 18, y + 136, 370, 19), items.Count == 0 ? "Aucune amélioration active" : string.Join("  ·  ", items.Select(upgrade => upgrade.Kind == ProductKind.PermanentStamina ? "Endurance permanente" : "Adrénaline active")), 12, Muted);
         }
         GUI.EndScrollView();
     }
@@ -482,7 +482,7 @@ internal sealed class DemonMenu : IDisposable
             RowText(new(76, y + 8, 450, 28), product == null ? purchase.ProductId : ProductName(product), 18, White, true);
             var detail = product?.Kind switch
             {
-                ProductKind.MonsterLure => "Invocation adverse · résultat confidentiel",
+                ProductKind.Supplies => "Invocation adverse · résultat confidentiel",
                 ProductKind.TeleporterRetention => "Téléporteur du vaisseau · Toute l’équipe",
                 _ => View.Players.FirstOrDefault(p => p.Id == purchase.Target)?.Name ?? "Allié"
             };

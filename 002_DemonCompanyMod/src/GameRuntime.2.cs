@@ -8,7 +8,6 @@ using BepInEx.Logging;
 using Dissonance;
 using DunGen;
 using HarmonyLib;
-using DemonCompany.Shared.Content;
 using DemonCompany.Shared.Contracts;
 using DemonCompany.Shared.Networking;
 using Unity.Netcode;
@@ -33,6 +32,18 @@ namespace DemonCompany.Mod
         public List<LocalEffect> Effects { get; set; } = new();
         public Dictionary<ulong, int> Lives { get; set; } = new();
         public Dictionary<ulong, string> TerminalCodes { get; set; } = new();
+    }
+
+    internal sealed class LocalRequest
+    {
+        public string Id { get; set; } = Guid.NewGuid().ToString("N");
+        public string Action { get; set; } = "";
+        public string Argument { get; set; } = "";
+        public ulong Target { get; set; }
+        public int Round { get; set; }
+        public int Life { get; set; }
+        public string EnemyId { get; set; } = "";
+        public bool DirectEnemyKill { get; set; }
     }
 
     internal sealed class LocalNetwork : IDisposable
@@ -269,7 +280,7 @@ namespace DemonCompany.Mod
                         // drives this.
                         observedRound = view.Round; pickedIndex = -1; injected = launched = false; probeEnemy = null;
                     }
-                    if (threeRounds && view.Phase == MatchPhase.Complete && StartOfRound.Instance.inShipPhase)
+                    if (threeRounds && view.Phase == MatchPhase.Finished && StartOfRound.Instance.inShipPhase)
                     {
                         // After the final round, no EnemyAI may remain once the ship phase is
                         // reached.
@@ -286,9 +297,9 @@ namespace DemonCompany.Mod
                         if (index != pickedIndex) { runtime.TerminalCommand("dvd moon " + index); pickedIndex = index; }
                     }
                     // Only team A pulls the launch.
-                    if (view.Phase == MatchPhase.Ready && view.CanLaunch && view.Team == "A" && !launched)
+                    if (view.Phase == MatchPhase.Loading && view.CanLaunch && view.Team == "A" && !launched)
                     { runtime.TerminalCommand("dvd launch"); launched = true; }
-                    if (view.Phase == MatchPhase.Round && !StartOfRound.Instance.inShipPhase)
+                    if (view.Phase == MatchPhase.Playing && !StartOfRound.Instance.inShipPhase)
                     {
                         if (view.Team == "A" && !injected)
                         {
@@ -412,7 +423,7 @@ namespace DemonCompany.Mod
         {
             var runtime = GameRuntime.Instance;
             if (runtime?.ModeEnabled == true)
-                return runtime.IsHost && runtime.View?.Phase == MatchPhase.Ready && runtime.View.Moon == levelID;
+                return runtime.IsHost && runtime.View?.Phase == MatchPhase.Loading && runtime.View.Moon == levelID;
             return true;
         }
     }

@@ -159,7 +159,7 @@ internal sealed class GameRuntime : MonoBehaviour
             while (Coordinator is not null && Coordinator.Frames.TryDequeue(out var frame))
             {
                 View = frame.View;
-                if (!frame.Accepted) { Notice = "Commande refusee : " + frame.Error; if (View?.Phase == MatchPhase.ReadyCheck) _rosterFrozen = false; }
+                if (!frame.Accepted) { Notice = "Commande refusee : " + frame.Error; if (View?.Phase == MatchPhase.Lobby) _rosterFrozen = false; }
                 else if (frame.EventId.Length > 0) Notice = "Commande acceptee.";
                 foreach (var d in frame.Deliveries) _deliveries[d.Id] = d;
                 var pending = frame.Deliveries.Select(d => d.Id).ToHashSet();
@@ -215,7 +215,7 @@ internal sealed class GameRuntime : MonoBehaviour
             if (HoldingReference && RoundManager.Instance != null && _referenceWasSpawning)
                 RoundManager.Instance.isSpawningEnemies = true;
             ObserveDeaths(ship);
-            if (View.Phase == MatchPhase.Shop && !View.FinishedOwnRound)
+            if (View.Phase == MatchPhase.Playing && !View.FinishedOwnRound)
             {
                 CollectOfferings(ship);
                 if (!ship.inShipPhase) _landed = true;
@@ -224,7 +224,7 @@ internal sealed class GameRuntime : MonoBehaviour
                 // keeps repeats from counting twice.
                 if (_landed && Coordinator.PendingCount == 0 &&
                     ((_departedRound == View.Round && Time.unscaledTime - _departedAt >= 3f) || ship.inShipPhase))
-                    Enqueue(CommandKind.RoundEnded, new CommandBody { RoundTime = _departureDayTime }, $"end-{View.Round}");
+                    Enqueue(CommandKind.RoundFinished, new CommandBody { RoundTime = _departureDayTime }, $"end-{View.Round}");
             }
             var state = new LocalState
             {
@@ -304,7 +304,7 @@ internal sealed class GameRuntime : MonoBehaviour
     {
         // The roster can change only before a view exists or during ReadyCheck, and never once the
         // demon has frozen it.
-        if (Coordinator is null || _rosterFrozen || (View is not null && View.Phase != MatchPhase.ReadyCheck)) return;
+        if (Coordinator is null || _rosterFrozen || (View is not null && View.Phase != MatchPhase.Lobby)) return;
         var players = ship.allPlayerScripts.Where(p => p != null && (p.isPlayerControlled || p.isPlayerDead))
             .Select(p => new PlayerInfo { Id = p.playerClientId, Name = p.playerUsername }).ToList();
         var demon = ship.allPlayerScripts.ElementAtOrDefault(Options.DemonSlot.Value);
@@ -316,18 +316,18 @@ internal sealed class GameRuntime : MonoBehaviour
         var hash = ManifestHash.Of(Wire.Encode(body));
         if (hash == _rosterHash) return;
         _rosterHash = hash;
-        Enqueue(CommandKind.UpdateRoster, body);
+        Enqueue(CommandKind.RegisterRoster, body);
     }
 
     private void PrepareRound(StartOfRound ship)
     {
-        if (View?.Phase != MatchPhase.RoundPreparation || !ship.inShipPhase || ship.travellingToNewLevel) return;
+        if (View?.Phase != MatchPhase.Loading || !ship.inShipPhase || ship.travellingToNewLevel) return;
         // An unexplorable moon throws; Update turns that into a match fault.
         if (!ship.levels.Any(level => level.levelID == View.Moon && level.spawnEnemiesAndScrap))
             throw new InvalidOperationException("Configured moon is not an explorable level: " + View.Moon);
         if (ship.currentLevelID != View.Moon)
         { if (Coordinator.PendingCount == 0) ship.ChangeLevelServerRpc(View.Moon, _terminal?.groupCredits ?? 0); return; }
-        Enqueue(CommandKind.RoundReady, new CommandBody(), $"prepared-{View.Round}");
+        Enqueue(CommandKind.HostPrepared, new CommandBody(), $"prepared-{View.Round}");
     }
 
     public void ConfigureNativeRound(StartOfRound ship)
@@ -351,14 +351,14 @@ internal sealed class GameRuntime : MonoBehaviour
 
     public void NativeShipLeaving()
     {
-        if (!IsHost || Team != "A" || View?.Phase != MatchPhase.Shop) return;
+        if (!IsHost || Team != "A" || View?.Phase != MatchPhase.Playing) return;
         _retainedReferenceRound = View.Round;
         _referenceWasSpawning = RoundManager.Instance != null && RoundManager.Instance.isSpawningEnemies;
     }
 
     public bool ShouldRetainReference(int round) =>
         round > 0 && ModeEnabled && IsHost && Team == "A" && !Faulted
-        && View?.Round == round && View.Phase == MatchPhase.Shop;
+        && View?.Round == round && View.Phase == MatchPhase.Playing;
 
     /// <summary>
     /// Returns true while the scene is held. The departure is recorded only on the first call, and
@@ -378,7 +378,7 @@ internal sealed class GameRuntime : MonoBehaviour
 
     public void NativeShipDeparted()
     {
-        if (!IsHost || View?.Phase != MatchPhase.Shop) return;
+        if (!IsHost || View?.Phase != MatchPhase.Playing) return;
         _departedRound = View.Round; _departedAt = Time.unscaledTime;
         // Day time is clamped to zero or more.
         _departureDayTime = Math.Max(0, TimeOfDay.Instance.currentDayTime);
@@ -397,7 +397,7 @@ internal sealed class GameRuntime : MonoBehaviour
     private bool ApplyDelivery(Delivery delivery)
     {
         if ((Coordinator is null && _practice is null) || View is null) return false;
-        if (View.FinishedOwnRound && delivery.Kind is DeliveryKind.SpawnEvent or DeliveryKind.Effect or DeliveryKind.SpawnEnemy)
+        if (View.FinishedOwnRound && delivery.Kind is DeliveryKind.NaturalSpawn or DeliveryKind.ApplyUpgrade or DeliveryKind.Supplies)
         {
             MarkDeliveryApplied(delivery.Id); Acknowledge(delivery); return true;
         }
@@ -406,7 +406,7 @@ internal sealed class GameRuntime : MonoBehaviour
         if (_practice?.WasApplied(delivery.Id) ?? Coordinator.WasApplied(delivery.Id)) { Acknowledge(delivery); return true; }
         switch (delivery.Kind)
         {
-            case DeliveryKind.LaunchShip:
+            case DeliveryKind.Launch:
                 var ship = StartOfRound.Instance;
                 if (ship == null || !ship.inShipPhase || ship.travellingToNewLevel
                     || ship.fullyLoadedPlayers.Count < ship.connectedPlayersAmount + 1) return false;
@@ -416,7 +416,7 @@ internal sealed class GameRuntime : MonoBehaviour
                 try { ConfigureNativeRound(ship); ship.StartGameServerRpc(); }
                 finally { AllowNativeLaunch = false; }
                 break;
-            case DeliveryKind.RestoreReference:
+            case DeliveryKind.ConsumeOffering:
                 var item = FindObjectsOfType<GrabbableObject>().FirstOrDefault(item => ItemId(item) == delivery.ItemId);
                 // When the item is gone, the result depends on whether this host consumed it
                 // earlier in the round: ReferenceConsumed if it did, ReferenceRestoreFailed
@@ -424,7 +424,7 @@ internal sealed class GameRuntime : MonoBehaviour
                 if (item == null)
                 {
                     Enqueue(_practice?.WasConsumed(ConsumedKey(delivery.ItemId)) ?? Coordinator.WasConsumed(ConsumedKey(delivery.ItemId))
-                        ? CommandKind.ReferenceConsumed : CommandKind.ReferenceRestoreFailed,
+                        ? CommandKind.OfferConsumed : CommandKind.OfferCancelled,
                         new CommandBody { ReferenceId = delivery.ReferenceId }, $"offer-result-{delivery.Id}");
                     MarkDeliveryApplied(delivery.Id); return true;
                 }
@@ -433,15 +433,15 @@ internal sealed class GameRuntime : MonoBehaviour
                 item.NetworkObject.Despawn();
                 MarkDeliveryApplied(delivery.Id, ConsumedKey(delivery.ItemId));
                 Acknowledge(delivery); return true;
-            case DeliveryKind.SpawnEvent: case DeliveryKind.SpawnEnemy:
+            case DeliveryKind.NaturalSpawn: case DeliveryKind.Supplies:
                 if (!Spawns.Apply(delivery)) return false; break;
-            case DeliveryKind.GenerationManifest:
+            case DeliveryKind.Generation:
                 if (!Generation.Apply(delivery.Manifest)) return false; break;
-            case DeliveryKind.Effect:
-                if (delivery.Product?.Kind == ProductKind.Revivification)
+            case DeliveryKind.ApplyUpgrade:
+                if (delivery.Product?.Kind == ProductKind.Revive)
                 {
                     TargetedRevival.Apply(delivery.Target, IsHost);
-                    var effect = new LocalEffect { Id = delivery.Id, Kind = ProductKind.Revivification, Target = delivery.Target };
+                    var effect = new LocalEffect { Id = delivery.Id, Kind = ProductKind.Revive, Target = delivery.Target };
                     _effects.Add(effect); _appliedEffects.Add(delivery.Id);
                     // Raising the life counter gives deaths after a revival a new death id, so a
                     // player can be recorded as dead once per life.
@@ -456,7 +456,7 @@ internal sealed class GameRuntime : MonoBehaviour
     /// Reference restores are acknowledged with the reference id, others with the delivery id.
     /// ack-{id} dedupes resends.
     /// </summary>
-    private void Acknowledge(Delivery delivery) => Enqueue(delivery.Kind == DeliveryKind.RestoreReference ? CommandKind.ReferenceConsumed : CommandKind.DeliveryApplied, new CommandBody { ReferenceId = delivery.Kind == DeliveryKind.RestoreReference ? delivery.ReferenceId : delivery.Id }, "ack-" + delivery.Id);
+    private void Acknowledge(Delivery delivery) => Enqueue(delivery.Kind == DeliveryKind.ConsumeOffering ? CommandKind.OfferConsumed : CommandKind.DeliveryApplied, new CommandBody { ReferenceId = delivery.Kind == DeliveryKind.ConsumeOffering ? delivery.ReferenceId : delivery.Id }, "ack-" + delivery.Id);
 
     /// <summary>
     /// Practice takes precedence over the coordinator. Before a view exists the round is 1, and
@@ -517,13 +517,13 @@ internal sealed class GameRuntime : MonoBehaviour
             var id = ItemId(item);
             // An item with several colliders is offered only once per round.
             if (!_offered.Add(id)) continue;
-            Enqueue(CommandKind.RecordOffering, new CommandBody { Actor = actor, ItemId = id, Value = item.scrapValue }, "offer-" + View.Round + "-" + id);
+            Enqueue(CommandKind.OfferPrepare, new CommandBody { Actor = actor, ItemId = id, Value = item.scrapValue }, "offer-" + View.Round + "-" + id);
         }
     }
 
     private void ConfineDemon(StartOfRound ship)
     {
-        if (_cabin is null || View is null || View.Phase == MatchPhase.Launching) return;
+        if (_cabin is null || View is null || View.Phase == MatchPhase.Loading) return;
         var player = GameNetworkManager.Instance?.localPlayerController;
         if (player == null || player.isPlayerDead || !player.isPlayerControlled) return;
         if (player.playerClientId != View.Demon)
@@ -586,20 +586,20 @@ internal sealed class GameRuntime : MonoBehaviour
                     // Every connected client must have announced the mod before the roster is
                     // frozen.
                     if (NetworkManager.Singleton.ConnectedClientsIds.Any(id => !_local.ModClients.Contains(id))) throw new InvalidOperationException("Every connected player must have DemonCompany enabled.");
-                    _rosterFrozen = true; Enqueue(CommandKind.ReadyAll, body); break;
+                    _rosterFrozen = true; Enqueue(CommandKind.Ready, body); break;
                 case "moon":
                     // A non-numeric argument throws here and becomes a refusal notice.
                     body.Moon = int.Parse(request.Argument, CultureInfo.InvariantCulture);
                     Enqueue(CommandKind.SelectMoon, body); break;
                 case "launch": Enqueue(CommandKind.RequestLaunch, body); break;
                 case "leave":
-                    if (View?.Phase != MatchPhase.Shop || View.FinishedOwnRound || player.playerClientId != View.Demon) throw new InvalidOperationException("Seul le demon peut demander le depart pendant sa manche.");
+                    if (View?.Phase != MatchPhase.Playing || View.FinishedOwnRound || player.playerClientId != View.Demon) throw new InvalidOperationException("Seul le demon peut demander le depart pendant sa manche.");
                     (StartOfRound.Instance ?? throw new InvalidOperationException("Vaisseau indisponible."))
                         .EndGameServerRpc((int)player.playerClientId);
                     break;
                 case "buy":
                     body.ProductId = request.Argument;
-                    Enqueue(CommandKind.PurchaseProduct, body); break;
+                    Enqueue(CommandKind.Purchase, body); break;
                 case "death":
                     if (!player.isPlayerDead) break;
                     // Only a report for the current round and the player's current life is kept;
@@ -649,7 +649,7 @@ internal sealed class GameRuntime : MonoBehaviour
         Faulted = state.Faulted;
         foreach (var life in state.Lives) _life[life.Key] = life.Value;
         // Each revival is applied once per effect id.
-        foreach (var effect in state.Effects) if (_appliedEffects.Add(effect.Id) && effect.Kind == ProductKind.Revivification)
+        foreach (var effect in state.Effects) if (_appliedEffects.Add(effect.Id) && effect.Kind == ProductKind.Revive)
                 TargetedRevival.Apply(effect.Target, false);
     }
 
@@ -660,7 +660,7 @@ internal sealed class GameRuntime : MonoBehaviour
         if (_local is null || View is null || !victim.IsOwner || !victim.isPlayerDead) return;
         var enemy = "";
         // Only event-spawned enemies known from the host's markers are reported.
-        if (directEnemy != null && _markers.TryGetValue(directEnemy.NetworkObjectId, out var marker) && marker.Origin == SpawnOrigin.Event) enemy = marker.EnemyId;
+        if (directEnemy != null && _markers.TryGetValue(directEnemy.NetworkObjectId, out var marker) && marker.Origin == SpawnOrigin.Demon) enemy = marker.EnemyId;
         _local.Request(new LocalRequest { Action = "death", EnemyId = enemy, DirectEnemyKill = enemy.Length > 0, Round = View.Round, Life = Life(victim.playerClientId) });
     }
 
@@ -668,7 +668,7 @@ internal sealed class GameRuntime : MonoBehaviour
 
     private void ObserveDeaths(StartOfRound ship)
     {
-        if (View?.Phase != MatchPhase.Shop || View.FinishedOwnRound) return;
+        if (View?.Phase != MatchPhase.Playing || View.FinishedOwnRound) return;
         foreach (var player in ship.allPlayerScripts.Where(p => p != null && View.Players.Any(info => info.Id == p.playerClientId)))
         {
             var id = player.playerClientId;
@@ -683,10 +683,10 @@ internal sealed class GameRuntime : MonoBehaviour
             _deathProof.TryGetValue(id, out var proof);
             // An enemy is credited only when it is event-spawned, has the reported id and is
             // within 20 units of the body.
-            var enemy = proof is null ? null : FindObjectsOfType<EnemyTag>().FirstOrDefault(e => e.Event.Id == proof.EnemyId && e.Event.Origin == SpawnOrigin.Event && Vector3.Distance(e.transform.position, player.transform.position) < 20);
+            var enemy = proof is null ? null : FindObjectsOfType<EnemyTag>().FirstOrDefault(e => e.Event.Id == proof.EnemyId && e.Event.Origin == SpawnOrigin.Demon && Vector3.Distance(e.transform.position, player.transform.position) < 20);
             // The death id is round:player:life, for example "2:3:1", so each life yields at most
             // one death.
-            Enqueue(CommandKind.RecordDeath, new CommandBody
+            Enqueue(CommandKind.Death, new CommandBody
             { Target = id, DeathId = $"{View.Round}:{id}:{Life(id)}", EnemyId = enemy?.Event.Id ?? "",
                 DirectEnemyKill = (proof?.DirectEnemyKill ?? false) && enemy != null },
                 $"death-{View.Round}-{id}-{Life(id)}");
@@ -701,7 +701,7 @@ internal sealed class GameRuntime : MonoBehaviour
         if (Faulted) return;
         Faulted = true; Notice = "MATCH BLOQUE : " + message; Log.LogError(Notice);
         if (Coordinator is not null && View?.Phase != MatchPhase.Faulted)
-            try { Enqueue(CommandKind.ReportFault, new CommandBody(), "fault-" + (View?.Round ?? 1)); }
+            try { Enqueue(CommandKind.Fault, new CommandBody(), "fault-" + (View?.Round ?? 1)); }
             catch (Exception ex) { Log.LogError("Could not report match fault: " + ex); }
         if (IsHost) _local?.Publish(new LocalState { View = View, Notice = Notice, Faulted = true });
     }
@@ -936,7 +936,7 @@ internal sealed class GameRuntime : MonoBehaviour
     }
 
     private bool DeadVoiceActive => Options.DeadVoice.Value && !PracticeEnabled && !Faulted
-        && View?.Phase == MatchPhase.Shop && _local is not null
+        && View?.Phase == MatchPhase.Playing && _local is not null
         && _manager != null && _manager == NetworkManager.Singleton
         && _manager.IsListening && StartOfRound.Instance != null;
 
@@ -980,7 +980,7 @@ internal sealed class GameRuntime : MonoBehaviour
         while (_voiceCapture?.TryReceive(out var packet) == true)
             if (deadComms && VoicePacket.Valid(packet) && VoicePacket.Round(packet) == (View?.Round ?? 0))
             { if (IsHost) AcceptLocalVoice(NetworkManager.Singleton.LocalClientId, packet); else _local?.SendVoice(0, packet); }
-        while (_voiceRelay?.TryReceive(ref relayPacket) == true)
+        while (_voiceRelay?.TryReceive(out relayPacket) == true)
             if (DeadVoiceActive && VoicePacket.Round(relayPacket) == (View?.Round ?? 0) && StartOfRound.Instance != null)
             {
                 PlayRemoteVoice(relayPacket);

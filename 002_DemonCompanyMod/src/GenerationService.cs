@@ -62,7 +62,7 @@ internal sealed class GenerationService
     {
         // Runs only on team A during planning, and stops after the first successful publish of the
         // round.
-        if (_published || !Ready || _runtime.View == null || _runtime.Team != "A" || _runtime.View.Phase != MatchPhase.Planning) return;
+        if (_published || !Ready || _runtime.View == null || _runtime.Team != "A" || _runtime.View.Phase != MatchPhase.Loading) return;
         var round = RoundManager.Instance;
         var manifest = new GenerationManifest { Moon = _runtime.View.Moon, Seed = _runtime.View.Seed, Dungeon = round.currentDungeonType, GeometryChecksum = GeometryChecksum() };
         var serial = 0;
@@ -85,7 +85,7 @@ internal sealed class GenerationService
         // both RPC arrays line up by index.
         var ordered = GeneratedScrap().OrderBy(item => item.GetComponent<ScrapTag>().LogicalId, StringComparer.Ordinal).ToArray();
         round.SyncScrapValuesClientRpc(ordered.Select(item => (NetworkObjectReference)item.NetworkObject).ToArray(), ordered.Select(item => item.scrapValue).ToArray());
-        _runtime.Enqueue(CommandKind.PublishGeneration, new CommandBody { Manifest = manifest }, "generation-" + _runtime.View.Round);
+        _runtime.Enqueue(CommandKind.Generation, new CommandBody { Manifest = manifest }, "generation-" + _runtime.View.Round);
         _published = true;
         WriteDiagnostic("reference", manifest);
     }
@@ -174,7 +174,7 @@ internal sealed class GenerationService
         RoundManager.Instance.SyncScrapValuesClientRpc(ordered.Select(item => (NetworkObjectReference)item.NetworkObject).ToArray(), ordered.Select(item => item.scrapValue).ToArray());
         _applied = measured.Checksum;
         _pendingVerification = null;
-        _runtime.Enqueue(CommandKind.AcceptGeneration, new CommandBody { Checksum = measured.Checksum }, "generation-accepted-" + _runtime.View.Round);
+        _runtime.Enqueue(CommandKind.GenerationAccepted, new CommandBody { Checksum = measured.Checksum }, "generation-accepted-" + _runtime.View.Round);
         WriteDiagnostic("mirror", measured);
         return true;
     }

@@ -81,6 +81,15 @@ internal static class DirectEnemyDamagePatch
     }
 }
 
+/// <summary>
+/// The enemy whose method is running on this thread, set by DirectEnemyDamagePatch.
+/// </summary>
+internal static class DirectDamageContext
+{
+    [ThreadStatic]
+    public static EnemyAI? Current;
+}
+
 [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.KillPlayer))]
 internal static class PlayerDeathPatch
 {

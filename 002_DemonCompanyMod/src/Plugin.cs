@@ -97,7 +97,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         if (_runtime != null) Destroy(_runtime);
         Application.runInBackground = _runInBackground;
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 }
 
@@ -200,7 +200,7 @@ internal sealed class SpawnService
             return false;
         }
         var position = new Vector3(spawn.Position.X, spawn.Position.Y, spawn.Position.Z);
-        if (spawn.Origin == SpawnOrigin.OutsideDelivery)
+        if (spawn.Origin == SpawnOrigin.Demon)
         {
             var nodes = spawn.Outside ? round.outsideAINodes : round.insideAINodes;
             if (nodes == null || nodes.Length == 0) return false;
@@ -288,7 +288,7 @@ internal sealed class SpawnService
                 RoundTime = Math.Max(0f, TimeOfDay.Instance.currentDayTime),
                 Outside = enemy.enemyType.isOutsideEnemy || enemy.enemyType.isDaytimeEnemy
             };
-            _runtime.Enqueue(CommandKind.RecordSpawn,
+            _runtime.Enqueue(CommandKind.NaturalSpawn,
                 new CommandBody { Spawn = spawn }, "spawn-" + spawn.Id);
         }
         var tag = enemy.gameObject.AddComponent<EnemyTag>();
@@ -297,7 +297,7 @@ internal sealed class SpawnService
         tag.Event.Position = ToVector(enemy.transform.position);
         // Delivered enemies get a private EnemyType with zero power and diversity, freed together
         // with the tag.
-        if (spawn.Origin == SpawnOrigin.OutsideDelivery)
+        if (spawn.Origin == SpawnOrigin.Demon)
         {
             tag.PrivateType = Object.Instantiate(enemy.enemyType);
             tag.PrivateType.PowerLevel = 0f;

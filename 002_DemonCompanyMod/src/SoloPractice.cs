@@ -39,7 +39,7 @@ internal sealed class SoloPractice
         // This engine only supplies a fresh state with a unique match id; the edited state is
         // handed to the engine that runs the session.
         var state = new MatchEngine("solo-practice-" + Guid.NewGuid().ToString("N"), new MatchOptions()).State;
-        state.Phase = MatchPhase.Recovery;
+        state.Phase = MatchPhase.Playing;
         state.Rounds.Add(new RoundState { Number = 1, Launched = true });
         state.Teams["A"].Players = new()
         {
@@ -69,7 +69,7 @@ internal sealed class SoloPractice
 
     public string Enqueue(CommandKind kind, CommandBody body, string? eventId)
     {
-        if (kind is not (CommandKind.Offering or CommandKind.OfferingAhead or CommandKind.Summon))
+        if (kind is not (CommandKind.OfferPrepare or CommandKind.OfferConsumed or CommandKind.NaturalSpawn))
             throw new InvalidOperationException("Test solo : seules les offrandes sont actives.");
         var message = new ClientMessage
         {
