@@ -23,7 +23,7 @@ public class PluginTests
 
     const string PracticeConfig = "[Match]\nEnabled = true\n\n[Testing]\nSoloPractice = true\n";
 
-    static string ExampleHost()
+    internal static string ExampleHost()
     {
         var dir = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
         var configuration = dir.Parent!.Name;

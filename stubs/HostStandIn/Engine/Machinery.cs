@@ -417,8 +417,8 @@ public static class Audio
     }
 }
 
-/// <summary>The seam for messages between processes; the host in this process delivers to itself directly.</summary>
-public interface INetLink
+/// <summary>The seam for messages between processes (TcpLink over loopback); the host in this process delivers to itself directly.</summary>
+public interface INetLink : IDisposable
 {
     ulong LocalClientId { get; }
     void Send(ulong target, string messageName, byte[] payload, NetworkDelivery delivery);

@@ -252,13 +252,45 @@ namespace DunGen
         public IReadOnlyList<Tile> AllTiles => allTiles;
     }
 
+    /// <summary>Lays out Length tiles from the Seed: each new tile joins a free side of a tile already placed
+    /// (on a 12 m grid, 5 by 5 cells), facing it with its entrance (local -z).</summary>
     public class DungeonGenerator
     {
         public Dungeon? CurrentDungeon { get; set; }
+        public int Seed, Length = 6;
+        public List<GameObject> TilePrefabs = new();
+
+        public Dungeon Generate(Transform root)
+        {
+            if (CurrentDungeon != null) UnityEngine.Object.Destroy(CurrentDungeon.gameObject);
+            var random = new System.Random(Seed);
+            var dungeon = new GameObject("Dungeon").AddComponent<Dungeon>();
+            dungeon.transform.SetParent(root, false);
+            var cells = new List<(int X, int Z)> { (0, 0) };
+            Place(dungeon, random, 0, 0, 0);
+            (int X, int Z, int Yaw)[] sides = { (0, 1, 0), (1, 0, 90), (0, -1, 180), (-1, 0, 270) };
+            for (var tries = 0; cells.Count < Math.Min(Length, 25) && tries < 1000; tries++)
+            {
+                var from = cells[random.Next(cells.Count)];
+                var side = sides[random.Next(4)];
+                var cell = (X: from.X + side.X, Z: from.Z + side.Z);
+                if (Math.Abs(cell.X) > 2 || Math.Abs(cell.Z) > 2 || cells.Contains(cell)) continue;
+                cells.Add(cell);
+                Place(dungeon, random, cell.X, cell.Z, side.Yaw);
+            }
+            return CurrentDungeon = dungeon;
+        }
+
+        void Place(Dungeon dungeon, System.Random random, int x, int z, int yaw)
+        {
+            var tile = UnityEngine.Object.Instantiate(TilePrefabs[random.Next(TilePrefabs.Count)], dungeon.transform.TransformPoint(new Vector3(x * 12, 0, z * 12)), Quaternion.Euler(0, yaw, 0), dungeon.transform);
+            dungeon.allTiles.Add(tile.GetComponent<Tile>());
+        }
     }
 
     public class RuntimeDungeon : MonoBehaviour
     {
         public DungeonGenerator Generator = new();
+        public void Generate() => Generator.Generate(transform);
     }
 }

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using HostStandIn;
 using Unity.Collections;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -48,21 +49,30 @@ public class NetworkManager : MonoBehaviour
     /// <summary>Starts as server and local client (id 0); objects placed in the loaded scenes are spawned.</summary>
     public bool StartHost()
     {
-        if (IsListening) return false;
+        if (IsListening || !Link(TcpLink.Listen)) return false;
         Begin(true, ServerClientId);
         ClientConnected(ServerClientId);
         SpawnSceneObjects();
         return true;
     }
 
-    /// <summary>Joins through Net.Link (a later stand-in part); false when no link is set up.</summary>
+    /// <summary>Joins the host at the transport's address and port through Net.Link; false when no host answers.</summary>
     public bool StartClient()
     {
-        if (IsListening || Net.Link == null) return false;
+        if (IsListening || !Link(TcpLink.Connect) || Net.Link == null) return false;
         Begin(false, Net.Link.LocalClientId);
         clients[LocalClientId] = new NetworkClient { ClientId = LocalClientId };
         OnClientConnectedCallback?.Invoke(LocalClientId);
         return true;
+    }
+
+    /// <summary>Opens the link through this object's transport (none: the host delivers to itself alone).</summary>
+    bool Link(Func<UnityTransport, TcpLink> open)
+    {
+        var transport = GetComponent<UnityTransport>();
+        if (transport == null || Net.Link != null) return true;
+        try { Net.Link = open(transport); return true; }
+        catch (Exception e) { Debug.LogError("Transport failure: " + e.Message); return false; }
     }
 
     void Begin(bool server, ulong localId)
@@ -78,6 +88,7 @@ public class NetworkManager : MonoBehaviour
         foreach (var o in SpawnManager.SpawnedObjects.Values.ToArray()) if (Alive(o)) o.Unspawn();
         SpawnManager.SpawnedObjects.Clear();
         clients.Clear();
+        Net.Link?.Dispose(); Net.Link = null;
         IsServer = IsClient = IsListening = false;
         CustomMessagingManager = null!;
     }
@@ -278,7 +289,11 @@ public struct FastBufferReader : IDisposable
         ReadValueSafe(out uint length);
         s = oneByteChars ? new string(Take((int)length).ToArray().Select(b => (char)b).ToArray()) : Encoding.Unicode.GetString(Take(checked((int)length * 2)).ToArray());
     }
-    public void ReadValueSafe<T>(out T value) where T : unmanaged => value = MemoryMarshal.Read<T>(Take(Marshal.SizeOf<T>()));
+    public void ReadValueSafe<T>(out T value) where T : unmanaged
+    {
+        value = default;
+        value = MemoryMarshal.Read<T>(Take(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)).Length));
+    }
     public void ReadBytesSafe(ref byte[] value, int bytesToRead, int offset = 0) => Take(bytesToRead).CopyTo(value.AsSpan(offset));
     public void Dispose() { }
 }

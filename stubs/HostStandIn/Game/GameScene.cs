@@ -1,6 +1,6 @@
 // Stand-in for the game's scenes (the menu and the ship with its crew, monitors, terminal, lever,
 // furniture, item and enemy assets and moons): builds them from the game's own classes so the
-// example host can run the mod's jobs. Moons' levels are a plain floor with AI nodes, made per seed.
+// example host can run the mod's jobs. Moons' levels are a plain floor with AI nodes and a dungeon of tiles, made per seed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,13 +48,17 @@ public static class GameScene
         var round = Networked("RoundManager").AddComponent<RoundManager>();
         round.mapPropsContainer = new GameObject("MapPropsContainer");
         round.dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<RuntimeDungeon>();
+        // The dungeon lies on the level's floor; its tiles each have a big door at their entrance.
+        round.dungeonGenerator.transform.position = new(0, -40f, 0);
+        round.dungeonGenerator.Generator.TilePrefabs = new() { TileAsset("Hall"), TileAsset("Room"), TileAsset("Storage") };
+        var hazards = new[] { HazardAsset<Landmine>("Landmine", true), HazardAsset<Turret>("Turret", true), HazardAsset<SpikeRoofTrap>("SpikeRoofTrap", false) };
         round.possibleCodesForBigDoors = Enumerable.Range(0, 26 * 10).Select(i => $"{(char)('a' + i / 10)}{i % 10}").ToArray();
         round.buildLevel = BuildLevel;
 
         var ship = Networked("StartOfRound").AddComponent<StartOfRound>();
         ship.startGameWhir = ship.gameObject.AddComponent<AudioSource>();
         ship.allItemsList = items;
-        ship.levels = Moons.Select(moon => Level(moon.Id, moon.Name, bolt, crawler, dog)).ToArray();
+        ship.levels = Moons.Select(moon => Level(moon.Id, moon.Name, bolt, crawler, dog, hazards)).ToArray();
         ship.currentLevel = ship.levels[0];
         ship.shipLandingPosition = new GameObject("ShipLandingPosition").transform;
         var hull = new GameObject("HangarShip").transform;
@@ -174,12 +178,34 @@ public static class GameScene
         return type;
     }
 
-    static SelectableLevel Level(int id, string name, Item scrap, EnemyType inside, EnemyType outside)
+    static SelectableLevel Level(int id, string name, Item scrap, EnemyType inside, EnemyType outside, IndoorMapHazard[] hazards)
     {
         var level = ScriptableObject.CreateInstance<SelectableLevel>();
-        level.name = level.PlanetName = name; level.levelID = id;
+        level.name = level.PlanetName = name; level.levelID = id; level.indoorMapHazards = hazards;
         level.spawnableScrap.Add(scrap); level.Enemies.Add(inside); level.OutsideEnemies.Add(outside);
         return level;
+    }
+
+    /// <summary>A dungeon tile (12 by 12) with a big door, reachable from the terminal, at its entrance (local -z).</summary>
+    static GameObject TileAsset(string name)
+    {
+        var prefab = Prefabs.Create(name);
+        var door = new GameObject("BigDoor");
+        door.transform.SetParent(prefab.transform, false); door.transform.localPosition = new(0, 0, -6);
+        prefab.AddComponent<Tile>();
+        door.AddComponent<NetworkObject>(); door.AddComponent<TerminalAccessibleObject>();
+        return prefab;
+    }
+
+    static IndoorMapHazard HazardAsset<T>(string name, bool coded) where T : IndoorHazard
+    {
+        var type = ScriptableObject.CreateInstance<IndoorMapHazardType>();
+        var prefab = type.prefabToSpawn = Prefabs.Create(name);
+        type.name = name;
+        prefab.AddComponent<NetworkObject>();
+        prefab.AddComponent<T>().mapHazardType = type;
+        if (coded) prefab.AddComponent<TerminalAccessibleObject>();
+        return new IndoorMapHazard { hazardType = type };
     }
 
     static UnlockableItem Teleporter(string name, bool inverse, Vector3 pad, Vector3 button)

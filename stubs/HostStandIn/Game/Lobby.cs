@@ -1,4 +1,4 @@
-// Stand-in for the game's own lobby and interface classes: GameNetworkManager (hosting and the
+// Stand-in for the game's own lobby and interface classes: GameNetworkManager (hosting, joining and the
 // save file), HostSettings, MenuManager, HUDManager and IngamePlayerSettings.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -35,6 +35,46 @@ public class GameNetworkManager : MonoBehaviour
         if (NetworkManager.Singleton == null || NetworkManager.Singleton.IsListening || !NetworkManager.Singleton.StartHost()) return;
         gameHasStarted = false;
         StartOfRound.Instance?.OnHostStarted();
+        NetworkManager.Singleton.OnClientConnectedCallback += _ => SendPlayers();
+    }
+
+    const string PlayersMessage = "GameNetworkManager.Players";
+
+    /// <summary>Joins the lobby at the transport's address and port; the host's player list then seats every player here.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool StartClient()
+    {
+        var network = NetworkManager.Singleton;
+        if (network == null || network.IsListening || !network.StartClient()) return false;
+        gameHasStarted = false;
+        network.CustomMessagingManager.RegisterNamedMessageHandler(PlayersMessage, ReceivePlayers);
+        return true;
+    }
+
+    /// <summary>The host tells every client who holds each player slot (its client id, controlled, dead).</summary>
+    void SendPlayers()
+    {
+        var network = NetworkManager.Singleton;
+        using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp, 4096);
+        foreach (var p in StartOfRound.Instance.allPlayerScripts)
+        { writer.WriteValueSafe(p.actualClientId); writer.WriteValueSafe(p.isPlayerControlled); writer.WriteValueSafe(p.isPlayerDead); }
+        foreach (var id in network.ConnectedClientsIds)
+            if (id != network.LocalClientId) network.CustomMessagingManager.SendNamedMessage(PlayersMessage, id, writer);
+    }
+
+    void ReceivePlayers(ulong sender, FastBufferReader reader)
+    {
+        var network = NetworkManager.Singleton;
+        var ship = StartOfRound.Instance;
+        for (var slot = 0; slot < ship.allPlayerScripts.Length; slot++)
+        {
+            var p = ship.allPlayerScripts[slot];
+            reader.ReadValueSafe(out p.actualClientId); reader.ReadValueSafe(out bool controlled); reader.ReadValueSafe(out p.isPlayerDead);
+            if (controlled && !p.isPlayerControlled) p.TeleportPlayer(ship.playerSpawnPositions[slot % ship.playerSpawnPositions.Length].position);
+            p.isPlayerControlled = controlled;
+            p.NetworkObject.ChangeOwnership(p.actualClientId);
+            if (controlled && p.actualClientId == network.LocalClientId) localPlayerController = p;
+        }
     }
 
     /// <summary>Writes the ship's credits, moon and the game version to the current save file.</summary>

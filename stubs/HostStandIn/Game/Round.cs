@@ -165,15 +165,44 @@ public class RoundManager : NetworkBehaviour
 
     private void Awake() => Instance = this;
 
-    /// <summary>Makes the level from the seed: its layout, then its scrap at inside nodes; spawning starts when it has enemies.</summary>
+    /// <summary>Makes the level from the seed: its ground and AI nodes, the dungeon's tiles, then (on the server) the doors'
+    /// codes, the map hazards and the scrap at inside nodes; spawning starts when it has enemies.</summary>
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
     {
         currentLevel = newLevel; LevelRandom = new System.Random(randomSeed);
         numberOfEnemiesInScene = 0; currentEnemyPower = 0; _nextSpawnTime = spawnInterval;
         buildLevel?.Invoke(randomSeed, newLevel);
+        dungeonGenerator.Generator.Seed = randomSeed;
+        dungeonGenerator.Generate();
+        if (IsServer) { SetBigDoorCodes(); SpawnMapObjects(); }
         dungeonFinishedGeneratingForAllPlayers = true;
         isSpawningEnemies = newLevel.spawnEnemiesAndScrap;
         if (IsServer && newLevel.spawnEnemiesAndScrap) SpawnScrapInLevel();
+    }
+
+    /// <summary>The doors in the dungeon's tiles are spawned, each with a code drawn from the level's random.</summary>
+    public void SetBigDoorCodes()
+    {
+        foreach (var door in dungeonGenerator.Generator.CurrentDungeon!.gameObject.GetComponentsInChildren<TerminalAccessibleObject>())
+        {
+            door.NetworkObject.Spawn(true);
+            door.SetCodeTo(LevelRandom.Next(possibleCodesForBigDoors.Length));
+        }
+    }
+
+    /// <summary>Each of the level's indoor hazards comes once or twice in random tiles, turned by quarter turns; those
+    /// reachable from the terminal get a code.</summary>
+    public void SpawnMapObjects()
+    {
+        var tiles = dungeonGenerator.Generator.CurrentDungeon!.AllTiles;
+        foreach (var hazard in currentLevel.indoorMapHazards)
+            for (int index = 0, count = LevelRandom.Next(1, 3); index < count; index++)
+            {
+                var at = tiles[LevelRandom.Next(tiles.Count)].transform.TransformPoint(new Vector3(LevelRandom.Next(-4, 5), 0, LevelRandom.Next(-4, 5)));
+                var spawned = Instantiate(hazard.hazardType.prefabToSpawn, at, Quaternion.Euler(0, LevelRandom.Next(4) * 90, 0), mapPropsContainer.transform);
+                spawned.GetComponent<NetworkObject>().Spawn(true);
+                spawned.GetComponentInChildren<TerminalAccessibleObject>()?.SetCodeTo(LevelRandom.Next(possibleCodesForBigDoors.Length));
+            }
     }
 
     public void SpawnScrapInLevel()
@@ -260,7 +289,7 @@ public class RoundManager : NetworkBehaviour
             if (enemy.NetworkObject.IsSpawned) enemy.NetworkObject.Despawn(); else Destroy(enemy.gameObject);
     }
 
-    /// <summary>The level's objects go: enemies, hazards, the scrap left outside the ship and the props container's content.</summary>
+    /// <summary>The level's objects go: enemies, hazards, the scrap left outside the ship, the props container's content and the dungeon.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnloadSceneObjectsEarly()
     {
@@ -269,6 +298,7 @@ public class RoundManager : NetworkBehaviour
         foreach (var hazard in FindObjectsOfType<IndoorHazard>()) Remove(hazard.gameObject);
         foreach (var item in FindObjectsOfType<GrabbableObject>()) if (!item.isHeld && !item.isInShipRoom) Remove(item.gameObject);
         foreach (Transform prop in mapPropsContainer.transform) Destroy(prop.gameObject);
+        if (dungeonGenerator.Generator.CurrentDungeon != null) Destroy(dungeonGenerator.Generator.CurrentDungeon.gameObject);
         insideAINodes = Array.Empty<GameObject>(); outsideAINodes = Array.Empty<GameObject>();
     }
 
