@@ -23,14 +23,6 @@ public class PluginTests
 
     const string PracticeConfig = "[Match]\nEnabled = true\n\n[Testing]\nSoloPractice = true\n";
 
-    internal static string ExampleHost()
-    {
-        var dir = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
-        var configuration = dir.Parent!.Name;
-        while (!File.Exists(Path.Combine(dir.FullName, "DemonCompany.slnx"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "stubs", "ExampleHost", "bin", configuration, "net10.0", "ExampleHost.dll");
-    }
-
     /// <summary>Writes the config file, runs the host with the script on stdin, returns stdout and the game folder.</summary>
     static (string Output, string Game) Run(string configFile, string config, params string[] script)
     {
@@ -38,7 +30,7 @@ public class PluginTests
         Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(game, "BepInEx", "config", configFile), config);
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { ExampleHost(), "--game", game }) start.ArgumentList.Add(arg);
+        foreach (var arg in new[] { HostProcess.ExampleHost(), "--game", game }) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var errors = process.StandardError.ReadToEndAsync();

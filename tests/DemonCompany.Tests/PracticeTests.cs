@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -8,47 +6,6 @@ namespace DemonCompany.Tests;
 /// <summary>Solo practice (Match/Enabled and Testing/SoloPractice) played through the example host, line by line.</summary>
 public class PracticeTests
 {
-    sealed class Host : IDisposable
-    {
-        readonly Process _process;
-        readonly BlockingCollection<string> _lines = new();
-        readonly List<string> _seen = new();
-
-        public Host(string game, params string[] args)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { PluginTests.ExampleHost(), "--game", game }.Concat(args)) start.ArgumentList.Add(arg);
-            _process = Process.Start(start)!;
-            _process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
-            _process.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
-            _process.BeginOutputReadLine(); _process.BeginErrorReadLine();
-        }
-
-        public Host Send(params string[] lines) { foreach (var line in lines) _process.StandardInput.WriteLine(line); return this; }
-
-        /// <summary>Reads stdout until a line matches (20 s at most); returns the match.</summary>
-        public Match Expect(string pattern)
-        {
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (_lines.TryTake(out var line, end - DateTime.UtcNow < TimeSpan.Zero ? TimeSpan.Zero : end - DateTime.UtcNow))
-            {
-                _seen.Add(line);
-                if (Regex.Match(line, pattern) is { Success: true } m) return m;
-            }
-            Assert.Fail("No line matched " + pattern + ":\n" + string.Join("\n", _seen));
-            return null!;
-        }
-
-        public string Quit()
-        {
-            Send("quit").Expect(@"^\[host\] quit");
-            Assert.True(_process.WaitForExit(10_000));
-            return string.Join("\n", _seen);
-        }
-
-        public void Dispose() { if (!_process.HasExited) _process.Kill(true); _process.Dispose(); }
-    }
-
     static string Game()
     {
         var game = Path.Combine(Path.GetTempPath(), "dc-practice-" + Guid.NewGuid().ToString("N"));
@@ -63,7 +20,7 @@ public class PracticeTests
     public void Scrap_on_the_tray_credits_both_balances_once_and_is_saved_and_a_restart_practises_afresh()
     {
         var game = Game();
-        using (var host = new Host(game))
+        using (var host = new HostProcess(game, null))
         {
             host.Expect(@"\[notice\] DemonCompany.Screen: DEMON TEST SOLO .* 0 credits");
             host.Send("screen").Expect(@"TEST SOLO · CREWMATE · 0 crédits .* TEST SOLO : F7 change de cote, F8 cree du butin\. Aucun coordinateur\.");
@@ -79,7 +36,7 @@ public class PracticeTests
         }
         var saved = Assert.Single(Saves(game));
         Assert.Contains("GroupCredits\tv1\tv200", File.ReadAllText(saved));
-        using (var host = new Host(game))
+        using (var host = new HostProcess(game, null))
         {
             host.Send("wait 1", "look").Expect(@"terminal at .*, 100 credits");
             host.Send("screen").Expect(@"TEST SOLO · CREWMATE · 0 crédits");
@@ -92,7 +49,7 @@ public class PracticeTests
     [Fact]
     public void Practice_commands_queue_at_the_terminal_and_refuse_bad_values_and_scrap_on_the_demon_side()
     {
-        using var host = new Host(Game());
+        using var host = new HostProcess(Game(), null);
         host.Expect(@"\[notice\] DemonCompany.Screen: DEMON TEST SOLO");
         host.Send("type dvd test help").Expect(@"dvd test item \[valeur\]");
         host.Send("type dvd test item 10001").Expect(@"action prete\. Quitte le terminal");
@@ -111,10 +68,10 @@ public class PracticeTests
     [Fact]
     public void A_lobby_with_another_player_is_refused_until_it_leaves()
     {
-        using var host = new Host(Game());
+        using var host = new HostProcess(Game(), null);
         var address = host.Expect(@"lobby listens on (\S+)").Groups[1].Value;
         host.Expect(@"\[notice\] DemonCompany.Screen: DEMON TEST SOLO");
-        using (var crewmate = new Host(Game(), "--no-plugins", "--join", address))
+        using (var crewmate = new HostProcess(Game(), null, "--no-plugins", "--join", address))
         {
             crewmate.Expect(@"joined the lobby");
             host.Send("wait 1", "press F6", "screen").Expect(@"Le test solo demande un lobby heberge avec un seul joueur\.");

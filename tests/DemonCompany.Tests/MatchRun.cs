@@ -1,0 +1,85 @@
+using DemonCompany.Coordinator;
+using DemonCompany.Shared;
+using DemonCompany.Shared.Contracts;
+using Xunit;
+
+namespace DemonCompany.Tests;
+
+/// <summary>The coordinator in the test and example hosts as its teams' lobbies (one player each), driven to a launched round.</summary>
+public abstract class MatchRun : IAsyncLifetime
+{
+    protected readonly string Folder = Directory.CreateTempSubdirectory("match-run").FullName;
+    readonly List<HostProcess> _hosts = [];
+    CoordinatorServer? _server;
+    protected string StatePath => Path.Combine(Folder, "state.json");
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
+    {
+        foreach (var host in _hosts) host.Dispose();
+        if (_server != null) await _server.DisposeAsync();
+        Directory.Delete(Folder, true);
+    }
+
+    protected async Task<MatchFile> Coordinator(bool solo)
+    {
+        var match = CoordinatorServer.Init(StatePath, new MatchOptions { AllowSoloDevelopment = solo });
+        _server = await CoordinatorServer.StartAsync(StatePath, 0);
+        return match;
+    }
+
+    protected HostProcess Start(string team, MatchFile match)
+    {
+        var host = new HostProcess(Path.Combine(Folder, "game" + team), "[Match]\nEnabled = true\n\n[Network]\nCoordinator = ws://127.0.0.1:" + _server!.Port +
+            "\nMatchId = " + match.State.MatchId + "\nTeam = " + team + "\nTeamToken = " + match.Tokens[team] + "\n");
+        _hosts.Add(host);
+        host.Expect(@"Coordinator connected\.");
+        return host;
+    }
+
+    /// <summary>Waits (30 s at most) until the coordinator's saved state satisfies the condition.</summary>
+    protected MatchState Until(Func<MatchState, bool> condition)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(100))
+        {
+            MatchState state;
+            try { state = Wire.Decode<MatchFile>(File.ReadAllText(StatePath)).State; }
+            catch (Exception) { continue; }
+            if (condition(state)) return state;
+        }
+        throw new TimeoutException("The coordinator's state did not get there.");
+    }
+
+    /// <summary>Both hosts join, register, ready, ban, ban and pick moon 2, and prepare; A's demon launches from the menu.</summary>
+    protected async Task<(HostProcess A, HostProcess B, MatchState State)> Launch(Action<HostProcess>? beforeLaunch = null)
+    {
+        var match = await Coordinator(true);
+        var a = Start("A", match); var b = Start("B", match);
+        Until(s => s.Teams.Values.All(t => t.Players.Count == 1));
+        a.Send("type dvd ready"); b.Send("type dvd ready");
+        Until(s => s.Phase == MatchPhase.Selection);
+        a.Send("type dvd moon 0");
+        Until(s => s.SelectionIndex == 1);
+        // B bans from the Moons page: its first moon left is 1.
+        b.Send("press F6");
+        b.Expect(@"\[screen\] button \S+ \S+ Bannir$", "screen");
+        b.Send("click Bannir");
+        b.Expect(@"\[host\] clicked Bannir");
+        b.Send("press F6");
+        Until(s => s.SelectionIndex == 2 && s.BannedMoons.SequenceEqual([0, 1]));
+        a.Send("type dvd moon 2");
+        var state = Until(s => s.Phase == MatchPhase.Loading && s.Teams.Values.All(t => t.Prepared));
+        foreach (var host in new[] { a, b }) host.Expect(@"\[level\] moon 2 2 Gamma, seed 0, in orbit", "level");
+        a.Send("leave", "lever");
+        a.Expect(@"\[player\] the lever does not move: DemonCompany : utiliser F6");
+        a.Expect(@"\[level\] moon 2 .*in orbit", "level");
+        beforeLaunch?.Invoke(b);
+        a.Send("press F6");
+        a.Expect(@"\[screen\] button \S+ \S+ Lancer la manche$", "screen");
+        a.Send("click Lancer la manche");
+        a.Expect(@"\[host\] clicked Lancer la manche");
+        a.Send("press F6");
+        return (a, b, state);
+    }
+}
