@@ -63,11 +63,11 @@ internal static class DirectEnemyDamagePatch
     {
         __state = DirectDamageContext.Current;
         if (GameRuntime.Instance?.ModeEnabled != true) return;
-        // An enemy instance marks itself. Otherwise the owner field is read, and a null value
-        // leaves the context null, so a death is reported with no enemy.
+        // An enemy instance marks itself. Otherwise the owner field is read; a null value keeps
+        // the enemy already in context (a player's DamagePlayer called by an enemy's attack).
         if (__instance is EnemyAI enemy) DirectDamageContext.Current = enemy;
-        else if (EnemyFields.TryGetValue(__instance.GetType(), out var owner))
-            DirectDamageContext.Current = owner?.GetValue(__instance) as EnemyAI;
+        else if (EnemyFields.TryGetValue(__instance.GetType(), out var owner) && owner?.GetValue(__instance) is EnemyAI held)
+            DirectDamageContext.Current = held;
     }
 
     /// <summary>

@@ -24,18 +24,37 @@ public abstract class MatchRun : IAsyncLifetime
 
     protected async Task<MatchFile> Coordinator(bool solo)
     {
-        var match = CoordinatorServer.Init(StatePath, new MatchOptions { AllowSoloDevelopment = solo });
+        Options.AllowSoloDevelopment = solo;
+        var match = CoordinatorServer.Init(StatePath, Options);
         _server = await CoordinatorServer.StartAsync(StatePath, 0);
         return match;
     }
 
+    /// <summary>The match's options (set before Launch); extra settings for the hosts' config.</summary>
+    protected MatchOptions Options { get; } = new();
+    protected string HostSettings = "";
+
     protected HostProcess Start(string team, MatchFile match)
     {
         var host = new HostProcess(Path.Combine(Folder, "game" + team), "[Match]\nEnabled = true\n\n[Network]\nCoordinator = ws://127.0.0.1:" + _server!.Port +
-            "\nMatchId = " + match.State.MatchId + "\nTeam = " + team + "\nTeamToken = " + match.Tokens[team] + "\n");
+            "\nMatchId = " + match.State.MatchId + "\nTeam = " + team + "\nTeamToken = " + match.Tokens[team] + "\n" + HostSettings);
         _hosts.Add(host);
+        Addresses[team] = host.Expect(@"lobby listens on (\S+)").Groups[1].Value;
         host.Expect(@"Coordinator connected\.");
         return host;
+    }
+
+    /// <summary>Each started host's lobby address, by team.</summary>
+    protected readonly Dictionary<string, string> Addresses = [];
+
+    /// <summary>A crewmate's own installation (mode enabled, with these extra settings) joined to the team's lobby.</summary>
+    protected HostProcess Join(string team, string settings = "")
+    {
+        var crew = new HostProcess(Path.Combine(Folder, "crew" + team + _hosts.Count), "[Match]\nEnabled = true\n" + settings, "--join", Addresses[team]);
+        _hosts.Add(crew);
+        crew.Expect(@"joined the lobby as client \d+");
+        crew.Expect(@"\[notice\] DemonCompany.Screen: DEMON " + team);
+        return crew;
     }
 
     /// <summary>Waits (30 s at most) until the coordinator's saved state satisfies the condition.</summary>
@@ -51,12 +70,17 @@ public abstract class MatchRun : IAsyncLifetime
         throw new TimeoutException("The coordinator's state did not get there.");
     }
 
-    /// <summary>Both hosts join, register, ready, ban, ban and pick moon 2, and prepare; A's demon launches from the menu.</summary>
-    protected async Task<(HostProcess A, HostProcess B, MatchState State)> Launch(Action<HostProcess>? beforeLaunch = null)
+    /// <summary>The crewmates Launch joined, by team.</summary>
+    protected readonly Dictionary<string, HostProcess> Crew = [];
+
+    /// <summary>Both hosts join (with a crewmate for each team given its settings), register, ready, ban, ban and pick moon 2, and prepare; A's demon launches from the menu.</summary>
+    protected async Task<(HostProcess A, HostProcess B, MatchState State)> Launch(Action<HostProcess>? beforeLaunch = null, string? crewA = null, string? crewB = null)
     {
         var match = await Coordinator(true);
         var a = Start("A", match); var b = Start("B", match);
-        Until(s => s.Teams.Values.All(t => t.Players.Count == 1));
+        if (crewA != null) Crew["A"] = Join("A", crewA);
+        if (crewB != null) Crew["B"] = Join("B", crewB);
+        Until(s => s.Teams.All(t => t.Value.Players.Count == (Crew.ContainsKey(t.Key) ? 2 : 1)));
         a.Send("type dvd ready"); b.Send("type dvd ready");
         Until(s => s.Phase == MatchPhase.Selection);
         a.Send("type dvd moon 0");

@@ -432,13 +432,13 @@ public static class Net
         Loop.MainThread.Enqueue(() => NetworkManager.Singleton?.CustomMessagingManager?.Deliver(sender, messageName, payload));
 }
 
-/// <summary>The microphone: hands recorded samples to every unmuted DissonanceComms' subscribers.</summary>
+/// <summary>The microphone: hands recorded samples to every DissonanceComms' subscribers (muting stops sending, not recording).</summary>
 public static class Voice
 {
     public static void Speak(float[] samples, int sampleRate, int channels = 1)
     {
         var format = new WaveFormat(sampleRate, 16, channels);
         foreach (var comms in UnityEngine.Object.FindObjectsOfType<DissonanceComms>())
-            if (!comms.IsMuted) foreach (var s in comms.subscribers.ToArray()) s.ReceiveMicrophoneData(new ArraySegment<float>(samples), format);
+            foreach (var s in comms.subscribers.ToArray()) s.ReceiveMicrophoneData(new ArraySegment<float>(samples), format);
     }
 }

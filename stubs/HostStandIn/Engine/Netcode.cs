@@ -80,6 +80,9 @@ public class NetworkManager : MonoBehaviour
         IsServer = server; IsClient = true; IsListening = true; LocalClientId = localId;
         CustomMessagingManager = new CustomMessagingManager(this);
         SpawnManager = new NetworkSpawnManager();
+        CustomMessagingManager.RegisterNamedMessageHandler(SpawnMessage, ReceiveSpawn);
+        CustomMessagingManager.RegisterNamedMessageHandler(DespawnMessage, ReceiveDespawn);
+        CustomMessagingManager.RegisterNamedMessageHandler(MoveMessage, ReceiveMoves);
     }
 
     public void Shutdown(bool discardMessageQueue = false)
@@ -97,6 +100,7 @@ public class NetworkManager : MonoBehaviour
     public void ClientConnected(ulong clientId)
     {
         clients[clientId] = new NetworkClient { ClientId = clientId };
+        if (IsServer && clientId != LocalClientId) foreach (var o in SpawnManager.SpawnedObjects.Values.ToArray()) SendSpawn(o, clientId);
         OnClientConnectedCallback?.Invoke(clientId);
     }
     public void ClientDisconnected(ulong clientId)
@@ -109,6 +113,89 @@ public class NetworkManager : MonoBehaviour
         if (!IsServer) return;
         foreach (var o in FindObjectsOfType<NetworkObject>()) if (!o.IsSpawned) o.SpawnInternal(ServerClientId);
     }
+
+    // Replication: the server tells its clients each object it spawns (and, to a client that connects, those already
+    // spawned) and despawns; every tenth of a second each side sends the places of the spawned objects it owns (the
+    // server: all but the receiver's) that moved.
+    internal const string SpawnMessage = "NetworkObject.Spawn", DespawnMessage = "NetworkObject.Despawn", MoveMessage = "NetworkObject.Move";
+    float _nextMove;
+
+    /// <summary>The remote clients on the server; the server on a client.</summary>
+    internal ulong[] Others => IsServer ? clients.Keys.Where(id => id != LocalClientId).ToArray() : new[] { ServerClientId };
+
+    internal void Send(string name, ulong target, Action<FastBufferWriter> write)
+    {
+        using var writer = new FastBufferWriter(64, Allocator.Temp, 1 << 20);
+        write(writer);
+        CustomMessagingManager.SendNamedMessage(name, target, writer);
+    }
+
+    /// <summary>An object's id, owner, prefab and parent (or, built in the scene, its own place in it) and transform.</summary>
+    internal void SendSpawn(NetworkObject o, ulong client) => Send(SpawnMessage, client, w =>
+    {
+        var t = o.transform;
+        w.WriteValueSafe(o.NetworkObjectId); w.WriteValueSafe(o.OwnerClientId); w.WriteValueSafe(o.PrefabName);
+        w.WriteValueSafe(PathOf(o.PrefabName.Length > 0 ? t.parent : t)); w.WriteValueSafe(t.position); w.WriteValueSafe(t.rotation);
+    });
+
+    /// <summary>The root's name, then each child's index under its parent.</summary>
+    static string PathOf(Transform? t) => t == null ? "" : t.parent == null ? t.name : PathOf(t.parent) + "/" + t.parent.children.IndexOf(t);
+
+    static Transform? Find(string path)
+    {
+        var parts = path.Split('/');
+        var t = FindObjectsOfType<Transform>(true).FirstOrDefault(r => r.parent == null && r.name == parts[0]);
+        foreach (var index in parts.Skip(1).Select(int.Parse)) t = t != null && index < t.children.Count ? t.children[index] : null;
+        return t;
+    }
+
+    /// <summary>A client makes its copy: a new instance of the prefab, or the object it built itself at that place in the scene.</summary>
+    void ReceiveSpawn(ulong sender, FastBufferReader r)
+    {
+        r.ReadValueSafe(out ulong id); r.ReadValueSafe(out ulong owner); r.ReadValueSafe(out string prefab); r.ReadValueSafe(out string path);
+        r.ReadValueSafe(out Vector3 at); r.ReadValueSafe(out Quaternion turn);
+        if (IsServer || SpawnManager.SpawnedObjects.ContainsKey(id)) return;
+        var asset = prefab.Length == 0 ? null : Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.asset && g.name == prefab);
+        var o = prefab.Length == 0 ? Find(path)?.GetComponent<NetworkObject>()
+            : asset != null ? Instantiate(asset, at, turn, path.Length > 0 ? Find(path) : null).GetComponent<NetworkObject>() : null;
+        if (o == null || o.IsSpawned) { Debug.LogError($"No object to spawn for network id {id} ({prefab} {path})"); return; }
+        o.transform.SetPositionAndRotation(at, turn);
+        o.Register(id, owner);
+    }
+
+    void ReceiveDespawn(ulong sender, FastBufferReader r)
+    {
+        r.ReadValueSafe(out ulong id); r.ReadValueSafe(out bool destroy);
+        if (IsServer || !SpawnManager.SpawnedObjects.TryGetValue(id, out var o)) return;
+        o.Unspawn();
+        if (destroy && Alive(o)) Destroy(o.gameObject);
+    }
+
+    void Update()
+    {
+        if (!IsListening || Net.Link == null || Time.unscaledTime < _nextMove) return;
+        _nextMove = Time.unscaledTime + 0.1f;
+        var moved = SpawnManager.SpawnedObjects.Values.Where(o => Alive(o) && (IsServer || o.OwnerClientId == LocalClientId) && o.Moved()).ToList();
+        foreach (var client in moved.Count > 0 ? Others : Array.Empty<ulong>())
+            Send(MoveMessage, client, w =>
+            {
+                var sent = moved.Where(o => o.OwnerClientId != client).ToList();
+                w.WriteValueSafe(sent.Count);
+                foreach (var o in sent) { w.WriteValueSafe(o.NetworkObjectId); w.WriteValueSafe(o.transform.position); w.WriteValueSafe(o.transform.rotation); }
+            });
+    }
+
+    /// <summary>Places from the objects' owners (the server takes a client's own objects only).</summary>
+    void ReceiveMoves(ulong sender, FastBufferReader r)
+    {
+        r.ReadValueSafe(out int count);
+        for (var index = 0; index < count; index++)
+        {
+            r.ReadValueSafe(out ulong id); r.ReadValueSafe(out Vector3 at); r.ReadValueSafe(out Quaternion turn);
+            if (SpawnManager.SpawnedObjects.TryGetValue(id, out var o) && Alive(o) && o.OwnerClientId != LocalClientId && (!IsServer || o.OwnerClientId == sender))
+                o.transform.SetPositionAndRotation(at, turn);
+        }
+    }
 }
 
 public sealed class NetworkObject : MonoBehaviour
@@ -118,6 +205,10 @@ public sealed class NetworkObject : MonoBehaviour
     public bool IsSpawned { get; internal set; }
     public NetworkManager NetworkManager => NetworkManager.Singleton;
     public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
+    /// <summary>The prefab asset this object was instantiated from; empty for objects built in the scene.</summary>
+    internal string PrefabName = "";
+    Vector3 _sentAt;
+    Quaternion _sentTurn;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId);
@@ -129,7 +220,7 @@ public sealed class NetworkObject : MonoBehaviour
     public void Despawn(bool destroy = true)
     {
         if (!IsSpawned) throw new InvalidOperationException("Object is not spawned.");
-        Unspawn();
+        Unspawn(destroy);
         if (destroy) Destroy(gameObject);
     }
 
@@ -141,19 +232,37 @@ public sealed class NetworkObject : MonoBehaviour
         if (manager == null || !manager.IsListening) throw new InvalidOperationException("NetworkManager is not listening, start a server or host before spawning objects.");
         if (!manager.IsServer) throw new InvalidOperationException("Only server can spawn NetworkObjects.");
         if (IsSpawned) throw new InvalidOperationException("Object is already spawned.");
-        NetworkObjectId = ++manager.SpawnManager.nextId;
+        Register(++manager.SpawnManager.nextId, owner);
+        foreach (var client in manager.Others) manager.SendSpawn(this, client);
+    }
+
+    internal void Register(ulong id, ulong owner)
+    {
+        NetworkObjectId = id;
         OwnerClientId = owner;
         IsSpawned = true;
-        manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
+        NetworkManager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
         foreach (var b in Behaviours()) b.OnNetworkSpawn();
     }
 
-    internal void Unspawn()
+    /// <summary>Leaves the spawned objects; on the server, the clients' copies go too (destroyed, or only unspawned).</summary>
+    internal void Unspawn(bool destroy = true)
     {
         if (!IsSpawned) return;
         IsSpawned = false;
-        NetworkManager?.SpawnManager?.SpawnedObjects.Remove(NetworkObjectId);
+        var manager = NetworkManager;
+        manager?.SpawnManager?.SpawnedObjects.Remove(NetworkObjectId);
+        if (manager != null && manager.IsServer)
+            foreach (var client in manager.Others) manager.Send(NetworkManager.DespawnMessage, client, w => { w.WriteValueSafe(NetworkObjectId); w.WriteValueSafe(destroy); });
         foreach (var b in Behaviours()) b.OnNetworkDespawn();
+    }
+
+    /// <summary>Whether the transform changed since the last call.</summary>
+    internal bool Moved()
+    {
+        if (transform.position == _sentAt && transform.rotation == _sentTurn) return false;
+        (_sentAt, _sentTurn) = (transform.position, transform.rotation);
+        return true;
     }
 
     IEnumerable<NetworkBehaviour> Behaviours() =>
@@ -165,6 +274,7 @@ public sealed class NetworkObject : MonoBehaviour
     {
         var o = (NetworkObject)base.CloneObject();
         o.IsSpawned = false; o.NetworkObjectId = 0; o.OwnerClientId = 0;
+        if (gameObject.asset) o.PrefabName = gameObject.name;
         return o;
     }
 }

@@ -36,6 +36,7 @@ public class GameNetworkManager : MonoBehaviour
         gameHasStarted = false;
         StartOfRound.Instance?.OnHostStarted();
         NetworkManager.Singleton.OnClientConnectedCallback += _ => SendPlayers();
+        NetworkManager.Singleton.CustomMessagingManager.RegisterNamedMessageHandler(LifeMessage, ReceiveLife);
     }
 
     const string PlayersMessage = "GameNetworkManager.Players";
@@ -48,7 +49,49 @@ public class GameNetworkManager : MonoBehaviour
         if (network == null || network.IsListening || !network.StartClient()) return false;
         gameHasStarted = false;
         network.CustomMessagingManager.RegisterNamedMessageHandler(PlayersMessage, ReceivePlayers);
+        network.CustomMessagingManager.RegisterNamedMessageHandler(LifeMessage, ReceiveLife);
         return true;
+    }
+
+    const string LifeMessage = "GameNetworkManager.Life";
+    readonly Dictionary<PlayerControllerB, bool> _seenDead = new();
+
+    /// <summary>A player's death or revival seen here is sent on: by its owner to the host, by the host to every client.</summary>
+    void Update()
+    {
+        var ship = StartOfRound.Instance;
+        if (NetworkManager.Singleton is not { IsListening: true } network || ship == null) return;
+        foreach (var p in ship.allPlayerScripts)
+            if (!_seenDead.TryGetValue(p, out var seen)) _seenDead[p] = p.isPlayerDead;
+            else if (seen != p.isPlayerDead && (network.IsServer || p.IsOwner)) SendLife(p);
+    }
+
+    /// <summary>Sends the player's slot, life and position (where a body lies, where a revived player stands).</summary>
+    internal void SendLife(PlayerControllerB p)
+    {
+        var network = NetworkManager.Singleton;
+        if (network is not { IsListening: true }) return;
+        _seenDead[p] = p.isPlayerDead;
+        using var writer = new FastBufferWriter(32, Unity.Collections.Allocator.Temp, 256);
+        writer.WriteValueSafe(System.Array.IndexOf(StartOfRound.Instance.allPlayerScripts, p)); writer.WriteValueSafe(p.isPlayerDead); writer.WriteValueSafe(p.transform.position);
+        foreach (var id in network.IsServer ? network.ConnectedClientsIds : new[] { NetworkManager.ServerClientId })
+            if (id != network.LocalClientId) network.CustomMessagingManager.SendNamedMessage(LifeMessage, id, writer);
+    }
+
+    /// <summary>Another installation's death is played here (a body where the player fell); a revival is copied to every
+    /// player but the local one, whom its own installation revives. The host sends the change on to its clients.</summary>
+    void ReceiveLife(ulong sender, FastBufferReader reader)
+    {
+        var ship = StartOfRound.Instance;
+        reader.ReadValueSafe(out int slot); reader.ReadValueSafe(out bool dead); reader.ReadValueSafe(out Vector3 at);
+        var p = ship.allPlayerScripts[slot];
+        if (!NetworkManager.Singleton.IsServer) _seenDead[p] = dead;
+        if (dead == p.isPlayerDead || (!dead && p == localPlayerController)) return;
+        p.TeleportPlayer(at);
+        if (dead) { p.KillPlayer(new Vector3()); return; }
+        p.isPlayerDead = false; p.isPlayerControlled = true; p.health = 100;
+        if (p.deadBody != null) { Destroy(p.deadBody.gameObject); p.deadBody = null; }
+        ship.livingPlayers++; ship.allPlayersDead = false;
     }
 
     /// <summary>The host tells every client who holds each player slot (its client id, controlled, dead).</summary>
@@ -77,7 +120,7 @@ public class GameNetworkManager : MonoBehaviour
         }
     }
 
-    /// <summary>Writes the ship's credits, moon and the game version to the current save file.</summary>
+    /// <summary>Writes the ship's credits, moon, furniture and the game version to the current save file.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     internal void SaveGameValues()
     {
@@ -85,6 +128,7 @@ public class GameNetworkManager : MonoBehaviour
         var terminal = FindObjectOfType<Terminal>();
         if (terminal != null) ES3.Save("GroupCredits", terminal.groupCredits, currentSaveFileName);
         if (StartOfRound.Instance != null) ES3.Save("CurrentPlanetID", StartOfRound.Instance.currentLevelID, currentSaveFileName);
+        StartOfRound.Instance?.SaveUnlockables(currentSaveFileName);
         ES3.Save("FileGameVers", gameVersionNum, currentSaveFileName);
     }
 }

@@ -81,6 +81,8 @@ public class PlayerControllerB : NetworkBehaviour
         body.transform.position = transform.position;
         deadBody = body.AddComponent<DeadBodyInfo>();
         deadBody.playerScript = this; deadBody.velocity = bodyVelocity;
+        // The owner tells the host (the host its clients) at once, as the game's kill RPC does.
+        if (IsOwner || IsServer) GameNetworkManager.Instance?.SendLife(this);
         var round = StartOfRound.Instance;
         if (round == null) return;
         round.livingPlayers = Math.Max(0, round.livingPlayers - 1);
@@ -120,6 +122,7 @@ public class PlayerControllerB : NetworkBehaviour
         item.isInShipRoom = isInHangarShipRoom; item.isInElevator = isInElevator;
         if (parentObjectTo != null) item.transform.SetParent(parentObjectTo.transform, true);
         item.Discard(placeObject ? placePosition : HandPosition(), placeObject);
+        TellItem(item, false, placeObject, placePosition);
     }
 
     /// <summary>Grabs the object the gameplay camera looks at, within grabDistance.</summary>
@@ -140,6 +143,33 @@ public class PlayerControllerB : NetworkBehaviour
         currentItemSlot = slot; ItemSlots[slot] = item; currentlyHeldObjectServer = item;
         twoHanded = item.itemProperties.twoHanded; carryWeight += item.itemProperties.weight - 1f;
         item.Grab(this);
+        TellItem(item, true, false, default);
+    }
+
+    const string ItemMessage = "PlayerControllerB.Item";
+
+    public override void OnNetworkSpawn() => NetworkManager.CustomMessagingManager.RegisterNamedMessageHandler(ItemMessage, ReceiveItem);
+
+    /// <summary>A grab or drop of a spawned item goes from the player's owner to the host, and from the host to the other clients.</summary>
+    private void TellItem(GrabbableObject item, bool grab, bool placed, Vector3 at)
+    {
+        var network = NetworkManager;
+        if (network is not { IsListening: true } || !item.IsSpawned || !(IsServer || IsOwner)) return;
+        using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);
+        writer.WriteValueSafe(Array.IndexOf(StartOfRound.Instance.allPlayerScripts, this)); writer.WriteValueSafe(item.NetworkObjectId);
+        writer.WriteValueSafe(grab); writer.WriteValueSafe(placed); writer.WriteValueSafe(at);
+        foreach (var id in IsServer ? network.ConnectedClientsIds.Where(id => id != network.LocalClientId && id != actualClientId) : new[] { NetworkManager.ServerClientId })
+            network.CustomMessagingManager.SendNamedMessage(ItemMessage, id, writer);
+    }
+
+    /// <summary>The host applies the grab or drop a player's own installation sent (the item's truth is then the host's); a client the host's.</summary>
+    private static void ReceiveItem(ulong sender, FastBufferReader reader)
+    {
+        reader.ReadValueSafe(out int slot); reader.ReadValueSafe(out ulong id); reader.ReadValueSafe(out bool grab); reader.ReadValueSafe(out bool placed); reader.ReadValueSafe(out Vector3 at);
+        var player = StartOfRound.Instance.allPlayerScripts[slot];
+        if ((player.IsServer && player.actualClientId != sender) || !new NetworkObjectReference { NetworkObjectId = id }.TryGet(out var o) || o.GetComponent<GrabbableObject>() is not { } item) return;
+        if (grab && !item.isHeld) player.GrabObject(item);
+        else if (!grab && player.currentlyHeldObjectServer == item) player.DiscardHeldObject(placed, null, at);
     }
 
     internal Vector3 HandPosition() => transform.position + transform.up * 1.1f + transform.forward * 0.45f;

@@ -83,7 +83,8 @@ public class EnemyType : ScriptableObject
     public int DiversityPowerLevel;
 }
 
-/// <summary>An enemy: it counts itself into the level, and hurts a living player within reach once a second.</summary>
+/// <summary>An enemy: it counts itself into the level, and hurts the local player within reach once a second (each
+/// installation's copy meets its own player, whose installation then tells the others).</summary>
 public class EnemyAI : NetworkBehaviour
 {
     public EnemyType enemyType = null!;
@@ -99,10 +100,9 @@ public class EnemyAI : NetworkBehaviour
 
     public virtual void Update()
     {
-        if (!IsServer || isEnemyDead || Time.unscaledTime < _nextAttack || StartOfRound.Instance == null) return;
-        var target = StartOfRound.Instance.allPlayerScripts.FirstOrDefault(player => player.isPlayerControlled && !player.isPlayerDead &&
-            Vector3.Distance(player.transform.position, transform.position) <= reach);
-        if (target == null) return;
+        var target = GameNetworkManager.Instance?.localPlayerController;
+        if (isEnemyDead || Time.unscaledTime < _nextAttack || target == null || !target.isPlayerControlled || target.isPlayerDead ||
+            Vector3.Distance(target.transform.position, transform.position) > reach) return;
         _nextAttack = Time.unscaledTime + attackCooldown;
         HitPlayer(target);
     }
@@ -225,6 +225,26 @@ public class RoundManager : NetworkBehaviour
     {
         for (var index = 0; index < spawnedScrap.Length && index < allScrapValue.Length; index++)
             if (spawnedScrap[index].TryGet(out var networkObject)) networkObject.GetComponent<GrabbableObject>()?.SetScrapValue(allScrapValue[index]);
+        if (!IsServer) return;
+        using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp, 1 << 16);
+        writer.WriteValueSafe(Math.Min(spawnedScrap.Length, allScrapValue.Length));
+        for (var index = 0; index < spawnedScrap.Length && index < allScrapValue.Length; index++) { writer.WriteValueSafe(spawnedScrap[index].NetworkObjectId); writer.WriteValueSafe(allScrapValue[index]); }
+        foreach (var id in NetworkManager.ConnectedClientsIds)
+            if (id != NetworkManager.LocalClientId) NetworkManager.CustomMessagingManager.SendNamedMessage(ScrapValuesMessage, id, writer);
+    }
+
+    const string ScrapValuesMessage = "RoundManager.ScrapValues";
+
+    /// <summary>A client takes the scrap values the server sends through the same call.</summary>
+    public override void OnNetworkSpawn()
+    {
+        if (!IsServer) NetworkManager.CustomMessagingManager.RegisterNamedMessageHandler(ScrapValuesMessage, (_, reader) =>
+        {
+            reader.ReadValueSafe(out int count);
+            var scrap = new NetworkObjectReference[count]; var values = new int[count];
+            for (var index = 0; index < count; index++) { reader.ReadValueSafe(out ulong id); scrap[index].NetworkObjectId = id; reader.ReadValueSafe(out values[index]); }
+            SyncScrapValuesClientRpc(scrap, values);
+        });
     }
 
     /// <summary>Every spawnInterval seconds of the day, while the level spawns, one enemy comes inside and one outside.</summary>

@@ -63,6 +63,7 @@ public class StartOfRound : NetworkBehaviour
         player.TeleportPlayer(playerSpawnPositions[slot % playerSpawnPositions.Length].position);
         if (clientId == NetworkManager.Singleton.LocalClientId) GameNetworkManager.Instance.localPlayerController = player;
         fullyLoadedPlayers.Add(clientId);
+        if (clientId != NetworkManager.Singleton.LocalClientId) TellClients(0, clientId);
         connectedPlayersAmount = fullyLoadedPlayers.Count - 1;
         livingPlayers = allPlayerScripts.Count(p => p.isPlayerControlled);
     }
@@ -80,6 +81,7 @@ public class StartOfRound : NetworkBehaviour
         if (!inShipPhase) return;
         inShipPhase = false; allPlayersDead = false;
         randomMapSeed = overrideRandomSeed ? overrideSeedNumber : new System.Random().Next(1, 100_000_000);
+        TellClients(1);
         startGameWhir.Play();
         TimeOfDay.Instance.currentDayTime = 0;
         RoundManager.Instance.LoadNewLevel(randomMapSeed, currentLevel);
@@ -107,6 +109,31 @@ public class StartOfRound : NetworkBehaviour
         var level = levels.FirstOrDefault(candidate => candidate.levelID == levelID);
         if (level == null) return;
         currentLevelID = levelID; currentLevel = level;
+        TellClients(0);
+    }
+
+    const string ShipMessage = "StartOfRound.Ship";
+
+    /// <summary>A client plays the moon its server tells, the landing with the server's seed (1) and the leaving (2).</summary>
+    public override void OnNetworkSpawn()
+    {
+        if (!IsServer) NetworkManager.CustomMessagingManager.RegisterNamedMessageHandler(ShipMessage, (_, reader) =>
+        {
+            reader.ReadValueSafe(out int kind); reader.ReadValueSafe(out int level); reader.ReadValueSafe(out int seed);
+            ChangeLevel(level);
+            if (kind == 1) { overrideRandomSeed = true; overrideSeedNumber = seed; StartGame(); }
+            if (kind == 2) ShipLeave();
+        });
+    }
+
+    private void TellClients(int kind, ulong? only = null)
+    {
+        var network = NetworkManager;
+        if (network == null || !network.IsServer) return;
+        using var writer = new FastBufferWriter(16, Unity.Collections.Allocator.Temp);
+        writer.WriteValueSafe(kind); writer.WriteValueSafe(currentLevelID); writer.WriteValueSafe(randomMapSeed);
+        foreach (var id in network.ConnectedClientsIds)
+            if (id != network.LocalClientId && (only ?? id) == id) network.CustomMessagingManager.SendNamedMessage(ShipMessage, id, writer);
     }
 
     public void EndGameServerRpc(int playerClientId)
@@ -120,6 +147,7 @@ public class StartOfRound : NetworkBehaviour
     {
         if (shipIsLeaving || inShipPhase) return;
         shipIsLeaving = true; shipDoorsOpen = false;
+        TellClients(2);
         RoundManager.Instance.DetectElevatorIsRunning();
         StartCoroutine(Leaving());
     }
@@ -142,15 +170,41 @@ public class StartOfRound : NetworkBehaviour
         if (IsServer) GameNetworkManager.Instance.SaveGameValues();
     }
 
+    /// <summary>Spawns the unlocked furniture out of storage; what the save has bought, stored or moved is read first.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadUnlockables()
+    {
+        var file = GameNetworkManager.Instance.currentSaveFileName;
+        for (var index = 0; index < unlockablesList.unlockables.Count; index++)
+        {
+            var unlockable = unlockablesList.unlockables[index];
+            var key = "ShipUnlock " + unlockable.unlockableName;
+            unlockable.hasBeenUnlockedByPlayer |= ES3.Load(key + " bought", file, false);
+            unlockable.inStorage = ES3.Load(key + " stored", file, unlockable.inStorage);
+            unlockable.hasBeenMoved = ES3.Load(key + " moved", file, false);
+            if ((unlockable.alreadyUnlocked || unlockable.hasBeenUnlockedByPlayer) && !unlockable.inStorage &&
+                IsServer && !SpawnedShipUnlockables.ContainsKey(index))
+                SpawnUnlockable(index, false);
+            var placed = SpawnedShipUnlockables.TryGetValue(index, out var spawned) ? spawned.GetComponentInChildren<AutoParentToShip>() : null;
+            if (!unlockable.hasBeenMoved || placed == null) continue;
+            var offset = ES3.Load(key + " offset", file, "").Split(',').Select(n => float.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            placed.positionOffset = new Vector3(offset[0], offset[1], offset[2]);
+            placed.MoveToOffset();
+        }
+    }
+
+    /// <summary>Writes which furniture is bought, stored or moved, and where the moved pieces stand.</summary>
+    internal void SaveUnlockables(string file)
     {
         for (var index = 0; index < unlockablesList.unlockables.Count; index++)
         {
             var unlockable = unlockablesList.unlockables[index];
-            if ((unlockable.alreadyUnlocked || unlockable.hasBeenUnlockedByPlayer) && !unlockable.inStorage &&
-                IsServer && !SpawnedShipUnlockables.ContainsKey(index))
-                SpawnUnlockable(index, false);
+            var key = "ShipUnlock " + unlockable.unlockableName;
+            ES3.Save(key + " bought", unlockable.hasBeenUnlockedByPlayer, file);
+            ES3.Save(key + " stored", unlockable.inStorage, file);
+            ES3.Save(key + " moved", unlockable.hasBeenMoved, file);
+            if (SpawnedShipUnlockables.TryGetValue(index, out var spawned) && spawned.GetComponentInChildren<AutoParentToShip>() is { } placed)
+                ES3.Save(key + " offset", FormattableString.Invariant($"{placed.positionOffset.x},{placed.positionOffset.y},{placed.positionOffset.z}"), file);
         }
     }
 
