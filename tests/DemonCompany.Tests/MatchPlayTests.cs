@@ -28,8 +28,8 @@ public sealed class MatchPlayTests : MatchRun
         Assert.Single(state.Teams["B"].DeadPlayers);
         b.Send("press F6").Send("click Équipage").Send("screen");
         b.Expect(@"\[screen\] label .* HORS COMBAT$", "screen");
-        // The outside monster comes at an outside AI node (ground level), away from the ship.
-        a.Send("type dvd buy dog");
+        // The outside monster, from the Arsenal's summons (the crawler's cooling down), comes at an outside AI node.
+        a.Send("press F6", "click Invocations", "click Invoquer").Expect(@"\[host\] clicked Invoquer");
         b.Expect(@"Spawn origin=Demon id=\w+ enemy=MouthDog");
         b.Expect(@"\[enemy\] MouthDog at \(\S+, 0\.00, ");
     }
@@ -39,7 +39,7 @@ public sealed class MatchPlayTests : MatchRun
     {
         Options.Products.ForEach(p => p.Price = 0);
         Product("stamina").CooldownSeconds = 0;
-        Product("boost").DurationSeconds = 3;
+        Product("boost").DurationSeconds = 6;
         var (a, b, _) = await Launch(crewA: "", crewB: "");
         Until(s => s.Phase == MatchPhase.Playing);
         var crew = Crew["B"];
@@ -80,8 +80,9 @@ public sealed class MatchPlayTests : MatchRun
         crew.Send("press F6");
         crew.Expect(@"\[screen\] button .*\(off\) Réservé au démon$", "screen");
         crew.Send("press F6", "type dvd buy crawler");
+        a.Send("press F6").Expect("Commande refusee : Only the demon can buy.", "screen");
         a.Send("press F6");
-        a.Expect("Commande refusee : Only the demon can buy.", "screen");
+        var bought = 0;
         foreach (var (buy, refusal) in new[] {
             ("dog", "Insufficient credits."), ("stamina 0", "Choose an allied crewmate."),
             ("revive", "Target is not in the required life state."), ("stamina", ""), ("stamina", ""),
@@ -90,11 +91,13 @@ public sealed class MatchPlayTests : MatchRun
             ("crawler", "Round purchase limit reached.") })
         {
             a.Send("type dvd buy " + buy);
-            a.Expect(refusal.Length == 0 ? "Commande acceptee." : "Commande refusee : " + refusal, "screen");
+            // Once its delivery is acknowledged, no later receipt overwrites the next refusal's notice.
+            if (refusal.Length == 0) { bought++; Until(s => s.Teams["A"].Purchases.Count == bought && s.Deliveries.All(d => d.Team != "A")); continue; }
+            a.Send("press F6").Expect("Commande refusee : " + refusal, "screen");
+            a.Send("press F6");
         }
-        var state = Until(s => s.Teams["A"].Purchases.Count == 5);
-        Assert.True(state.Teams["A"].TeleporterRetention);
-        a.Send("click Tout le catalogue");
+        Assert.True(Until(s => s.Teams["A"].Purchases.Count == 5).Teams["A"].TeleporterRetention);
+        a.Send("press F6", "click Tout le catalogue");
         foreach (var label in new[] { "500 CR manquants", "Limite atteinte", @"Recharge · \d+s", "Amélioration acquise" })
             a.Expect($@"\[screen\] button .*\(off\) {label}$", "screen");
         a.Send("click Journal").Expect(@"\[screen\] label .* 5 achats enregistrés\.", "screen");

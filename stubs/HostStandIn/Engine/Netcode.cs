@@ -173,10 +173,10 @@ public class NetworkManager : MonoBehaviour
 
     void Update()
     {
-        if (!IsListening || Net.Link == null || Time.unscaledTime < _nextMove) return;
+        if (!IsListening || Net.Link == null || Time.unscaledTime < _nextMove || Others is not { Length: > 0 } others) return;
         _nextMove = Time.unscaledTime + 0.1f;
         var moved = SpawnManager.SpawnedObjects.Values.Where(o => Alive(o) && (IsServer || o.OwnerClientId == LocalClientId) && o.Moved()).ToList();
-        foreach (var client in moved.Count > 0 ? Others : Array.Empty<ulong>())
+        foreach (var client in moved.Count > 0 ? others : Array.Empty<ulong>())
             Send(MoveMessage, client, w =>
             {
                 var sent = moved.Where(o => o.OwnerClientId != client).ToList();
