@@ -392,8 +392,7 @@ namespace DemonCompany.Mod
         private static bool Prefix(StartOfRound __instance)
         {
             var runtime = GameRuntime.Instance;
-            // A client plays the landing its host started.
-            if (runtime?.ModeEnabled != true || !runtime.IsHost) return true;
+            if (runtime?.ModeEnabled != true) return true;
             // A blocked launch returns before ConfigureNativeRound. The native round is configured
             // and generation prepared before StartGame runs.
             if (!runtime.AllowNativeLaunch || runtime.Faulted) return false;

@@ -25,7 +25,7 @@ public sealed class OfferingTests : MatchRun
         var state = Until(s => s.Offerings.Values.Any(o => o.Consumed));
         Assert.Equal(value, state.Teams["A"].Credits);
         a.Expect($@"\[notice\] DemonCompany.Screen: DEMON A \| MANCHE 1/3 \| {value} credits");
-        a.Expect($@"\[look\] terminal at .* {100 + value} credits", "look");
+        foreach (var side in new[] { a, crew }) side.Expect($@"\[look\] terminal at .* {100 + value} credits", "look");
         foreach (var side in new[] { a, crew }) side.Expect(@"\[look\] scrap in the ship: $", "look");
         // The demon (A's host player) fetches scrap itself; confinement brings it back to its cabin with it (and may do so
         // between near and pick: then it goes again).

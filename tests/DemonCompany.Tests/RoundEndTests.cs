@@ -27,15 +27,15 @@ public sealed class RoundEndTests : MatchRun
     }
 
     [Fact]
-    public async Task Dvd_leave_on_A_keeps_its_scene_until_B_leaves_from_the_menu_then_both_select_round_2()
+    public async Task Dvd_leave_on_A_keeps_its_scene_and_its_crewmate_s_until_B_leaves_from_the_menu_then_both_select_round_2()
     {
-        var (a, b, _) = await Launch();
+        var (a, b, _) = await Launch(crewA: "");
         Until(s => s.Phase == MatchPhase.Playing);
         foreach (var host in new[] { a, b }) host.Expect(@"\[level\] moon 2 .*landed, doors open", "level");
         a.Send("type dvd leave");
         a.Expect(@"REFERENCE_SCENE_RETAINED round=1");
         Until(s => s.Teams["A"].FinishedRound);
-        a.Expect(@"\[level\] moon 2 2 Gamma, seed \d+, landed, doors shut, [1-9]\d* tiles", "level");
+        foreach (var host in new[] { a, Crew["A"] }) host.Expect(@"\[level\] moon 2 2 Gamma, seed \d+, landed, doors shut, [1-9]\d* tiles", "level");
         b.Send("press F6");
         b.Expect(@"\[screen\] button \S+ \S+ Faire décoller le vaisseau$", "screen");
         b.Send("click Faire décoller le vaisseau");
@@ -43,7 +43,7 @@ public sealed class RoundEndTests : MatchRun
         b.Send("press F6");
         Until(s => s.Phase == MatchPhase.Selection && s.Round == 2 && s.Rounds[0].EndTimes.Count == 2);
         a.Expect(@"REFERENCE_CLEANUP_OK round=1");
-        foreach (var host in new[] { a, b }) host.Expect(@"\[level\] moon 2 2 Gamma, seed \d+, in orbit, 0 tiles", "level");
+        foreach (var host in new[] { a, b, Crew["A"] }) host.Expect(@"\[level\] moon 2 2 Gamma, seed \d+, in orbit, 0 tiles", "level");
         a.Send("press F6");
         a.Expect(@"\[screen\] button \S+ \S+ Bannir$", "screen");
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using DemonCompany.Shared.Contracts;
 using Xunit;
 
@@ -9,6 +10,26 @@ public sealed class TeleporterTests : MatchRun
     string Game => Path.Combine(Folder, "game");
 
     [Fact]
+    public async Task A_crewmate_holding_scrap_keeps_it_through_the_inverse_teleporter()
+    {
+        var (a, _, _) = await Launch(crewA: "");
+        Until(s => s.Phase == MatchPhase.Playing);
+        var crew = Crew["A"];
+        crew.Expect(@"\[level\] moon 2 .*landed, doors open, [1-9]\d* tiles", "level");
+        var at = crew.Send("near Big bolt").Expect(@"\[player\] at \((\S+), (\S+), (\S+)\)");
+        crew.Send("pick Big bolt").Expect(@"\[player\] holding Big bolt");
+        // Out of the facility past the floor's edge, up to the moon's ground, in at the ship's door and onto the inverse pad.
+        crew.Send(Walk(55 - P(at, 1), 0, 30 - P(at, 3)), Walk(0, 0.1f - P(at, 2), 0), "walk -54.5 0 0", "walk 0 0 -28", "wait 1");
+        at = crew.Send("look").Expect(@"player at \((\S+), (\S+), (\S+)\)");
+        crew.Send(Walk(2.4f - P(at, 1), 0, 1 - P(at, 3)), "look").Expect(@"\[look\] player holds Big bolt, in the ship");
+        crew.Send("teleport inverse", "wait 1", "look").Expect(@"\[look\] player holds Big bolt, inside the facility");
+        a.Expect(@"\[look\] slot 1 holds Big bolt, inside the facility", "look");
+    }
+
+    static float P(System.Text.RegularExpressions.Match m, int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
+    static string Walk(float x, float y, float z) => FormattableString.Invariant($"walk {x} {y} {z}");
+
+    [Fact]
     public async Task The_return_beam_drops_held_scrap_until_the_team_buys_the_teleporter_upgrade()
     {
         Options.Products.ForEach(p => p.Price = 0);
@@ -17,8 +38,9 @@ public sealed class TeleporterTests : MatchRun
         // A's only player (slot 0, whom the monitor follows) fetches scrap from the level.
         foreach (var upgrade in new[] { false, true })
         {
-            a.Send("leave", "near Big bolt", "pick Big bolt");
-            a.Expect(@"\[player\] holding Big bolt");
+            // The demon's confinement may bring it back to its cabin between near and pick: then it goes again.
+            for (var tries = 1; a.Send("leave", "near Big bolt", "pick Big bolt").Expect(@"\[player\] (holding|could not pick up) Big bolt").Groups[1].Value != "holding"; tries++)
+                Assert.True(tries < 5);
             a.Send("teleport return", "wait 2", "look");
             a.Expect(@"\[look\] player holds " + (upgrade ? "Big bolt" : "nothing") + ", in the ship");
             if (upgrade) break;

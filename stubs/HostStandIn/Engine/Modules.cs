@@ -58,12 +58,28 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded { get { var h = handle; return Scenes.Loaded.Any(s => s.handle == h); } }
     }
 
-    /// <summary>Keeps the list of loaded scenes; a load completes on the next frame and calls Loop.SceneLoading to build it
-    /// (nothing is unloaded: the example host builds the game's scenes itself).</summary>
+    /// <summary>Keeps the list of loaded scenes; a load completes on the next frame and calls Loop.SceneLoading to build it.
+    /// An unload, on the next frame too, destroys the scene's root objects (a single load drops the list only: the example
+    /// host builds the game's scenes itself).</summary>
     public static class SceneManager
     {
         public static int sceneCount => Scenes.Loaded.Count;
         public static Scene GetSceneAt(int index) => new(Scenes.Loaded[index].handle);
+        public static Scene GetSceneByName(string name) => new(Scenes.Loaded.FirstOrDefault(s => s.name == name).handle);
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.transform.root.gameObject.sceneHandle = scene.handle;
+        public static AsyncOperation UnloadSceneAsync(string sceneName)
+        {
+            var op = new AsyncOperation();
+            op.work = () =>
+            {
+                var handle = GetSceneByName(sceneName).handle;
+                if (Scenes.Loaded.RemoveAll(s => s.handle == handle) == 0) return;
+                foreach (var go in World.Live.Values.OfType<GameObject>().Where(g => g.transform.parent == null && g.sceneHandle == handle).ToArray())
+                    Object.Destroy(go);
+            };
+            Scenes.Pending.Add(op);
+            return op;
+        }
         public static Scene GetActiveScene() => new(Scenes.Target);
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)

@@ -229,12 +229,14 @@ public static class GameScene
         return new UnlockableItem { unlockableName = name, prefabObject = prefab, inStorage = true };
     }
 
-    /// <summary>A moon's level: the ground around the ship, a floor 60 by 60 below it, and inside and outside AI nodes placed from the seed.</summary>
+    /// <summary>A moon's level, in the moon's scene: the ground around the ship, a floor 60 by 60 below it, and inside and
+    /// outside AI nodes placed from the seed.</summary>
     static void BuildLevel(int seed, SelectableLevel level)
     {
         var round = RoundManager.Instance;
         var random = new System.Random(seed);
-        var root = round.mapPropsContainer.transform;
+        var root = new GameObject("Environment").transform;
+        UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(root.gameObject, UnityEngine.SceneManagement.SceneManager.GetSceneByName(level.PlanetName));
         Solid(root, "LevelFloor " + level.PlanetName, new(0, -40.25f, 0), new(60, 0.5f, 60));
         // The moon's ground around the landed ship, level with the ship's floor, under the outside nodes.
         Solid(root, "LevelGround " + level.PlanetName, new(0, -0.25f, 0), new(100, 0.5f, 100));

@@ -64,6 +64,7 @@ public class StartOfRound : NetworkBehaviour
         if (clientId == NetworkManager.Singleton.LocalClientId) GameNetworkManager.Instance.localPlayerController = player;
         fullyLoadedPlayers.Add(clientId);
         if (clientId != NetworkManager.Singleton.LocalClientId) TellClients(0, clientId);
+        if (clientId != NetworkManager.Singleton.LocalClientId && FindObjectOfType<Terminal>() is { } terminal) terminal.SyncGroupCreditsClientRpc(terminal.groupCredits, -1);
         connectedPlayersAmount = fullyLoadedPlayers.Count - 1;
         livingPlayers = allPlayerScripts.Count(p => p.isPlayerControlled);
     }
@@ -79,13 +80,23 @@ public class StartOfRound : NetworkBehaviour
     public void StartGame()
     {
         if (!inShipPhase) return;
-        inShipPhase = false; allPlayersDead = false;
         randomMapSeed = overrideRandomSeed ? overrideSeedNumber : new System.Random().Next(1, 100_000_000);
         TellClients(1);
+        Land();
+    }
+
+    /// <summary>The landing itself, on the server and on each client (with the server's seed).</summary>
+    private void Land()
+    {
+        inShipPhase = false; allPlayersDead = false;
         startGameWhir.Play();
         TimeOfDay.Instance.currentDayTime = 0;
-        RoundManager.Instance.LoadNewLevel(randomMapSeed, currentLevel);
-        StartCoroutine(openingDoorsSequence());
+        // The moon's scene (named after it) loads additively; the level is made in it from the seed.
+        UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(currentLevel.PlanetName, UnityEngine.SceneManagement.LoadSceneMode.Additive).completed += _ =>
+        {
+            RoundManager.Instance.LoadNewLevel(randomMapSeed, currentLevel);
+            StartCoroutine(openingDoorsSequence());
+        };
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -114,15 +125,16 @@ public class StartOfRound : NetworkBehaviour
 
     const string ShipMessage = "StartOfRound.Ship";
 
-    /// <summary>A client plays the moon its server tells, the landing with the server's seed (1) and the leaving (2).</summary>
+    /// <summary>A client plays the moon its server tells, the landing with the server's seed (1), the leaving (2) and the ship gone (3).</summary>
     public override void OnNetworkSpawn()
     {
         if (!IsServer) NetworkManager.CustomMessagingManager.RegisterNamedMessageHandler(ShipMessage, (_, reader) =>
         {
             reader.ReadValueSafe(out int kind); reader.ReadValueSafe(out int level); reader.ReadValueSafe(out int seed);
             ChangeLevel(level);
-            if (kind == 1) { overrideRandomSeed = true; overrideSeedNumber = seed; StartGame(); }
+            if (kind == 1 && inShipPhase) { randomMapSeed = seed; Land(); }
             if (kind == 2) ShipLeave();
+            if (kind == 3) ShipHasLeft();
         });
     }
 
@@ -141,7 +153,7 @@ public class StartOfRound : NetworkBehaviour
         if (IsServer && shipHasLanded && !shipIsLeaving) ShipLeave();
     }
 
-    /// <summary>The ship takes off: the level's enemies are stopped, then the ship is gone after two seconds.</summary>
+    /// <summary>The ship takes off: the level's enemies are stopped, then the server's ship is gone after two seconds; a client's when its server's is.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeave()
     {
@@ -149,7 +161,7 @@ public class StartOfRound : NetworkBehaviour
         shipIsLeaving = true; shipDoorsOpen = false;
         TellClients(2);
         RoundManager.Instance.DetectElevatorIsRunning();
-        StartCoroutine(Leaving());
+        if (NetworkManager == null || IsServer) StartCoroutine(Leaving());
     }
 
     private IEnumerator Leaving()
@@ -158,14 +170,16 @@ public class StartOfRound : NetworkBehaviour
         ShipHasLeft();
     }
 
-    /// <summary>Back in orbit: the level is unloaded, players left on the moon die, the game is saved.</summary>
+    /// <summary>Back in orbit: the level and its scene are unloaded, players left on the moon die, the game is saved.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipHasLeft()
     {
+        TellClients(3);
         shipIsLeaving = false; shipHasLanded = false; inShipPhase = true;
         foreach (var player in allPlayerScripts.Where(p => p.isPlayerControlled && !p.isPlayerDead && !Inside(shipInnerRoomBounds, p.transform.position)))
             player.KillPlayer(new Vector3());
         RoundManager.Instance.UnloadSceneObjectsEarly();
+        UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(currentLevel.PlanetName);
         if (!allPlayersDead) daysPlayersSurvivedInARow++;
         if (IsServer) GameNetworkManager.Instance.SaveGameValues();
     }
@@ -388,17 +402,62 @@ public class ShipTeleporter : NetworkBehaviour
 
     private void Start() => buttonTrigger.onInteract = _ => PressTeleportButton();
 
-    /// <summary>The normal pad beams up the monitored player; the inverse one sends the players on its pad into the facility.</summary>
+    const string PressMessage = "ShipTeleporter.Press", OutMessage = "ShipTeleporter.Out";
+
+    public override void OnNetworkSpawn()
+    {
+        NetworkManager.CustomMessagingManager.RegisterNamedMessageHandler(PressMessage, ReceivePress);
+        NetworkManager.CustomMessagingManager.RegisterNamedMessageHandler(OutMessage, ReceiveOut);
+    }
+
+    /// <summary>A press goes to the host, and from the host to every installation (unlinked: it acts here alone).</summary>
     public void PressTeleportButton()
     {
-        if (!isInverseTeleporter) { StartCoroutine(beamUpPlayer()); return; }
+        if (!IsSpawned || NetworkManager is not { IsListening: true } network) { Pressed(); return; }
+        network.Send(PressMessage, NetworkManager.ServerClientId, w => w.WriteValueSafe(NetworkObjectId));
+    }
+
+    private static void ReceivePress(ulong sender, FastBufferReader reader)
+    {
+        reader.ReadValueSafe(out ulong id);
+        var network = NetworkManager.Singleton;
+        if (network.IsServer) foreach (var client in network.Others) network.Send(PressMessage, client, w => w.WriteValueSafe(id));
+        if (new NetworkObjectReference { NetworkObjectId = id }.TryGet(out var o) && o.GetComponent<ShipTeleporter>() is { } pad) pad.Pressed();
+    }
+
+    /// <summary>Each installation acts for the players it owns: the normal pad beams up the monitored player; the inverse one
+    /// sends the players on its pad into the facility, and tells the others (through the host).</summary>
+    private void Pressed()
+    {
+        var players = StartOfRound.Instance.allPlayerScripts;
+        if (!isInverseTeleporter) { if (StartOfRound.Instance.mapScreen.targetedPlayer is { } p && (p.IsOwner || !IsSpawned)) StartCoroutine(beamUpPlayer()); return; }
         var nodes = RoundManager.Instance.insideAINodes;
         if (StartOfRound.Instance.inShipPhase || nodes.Length == 0) return;
         var random = new System.Random(StartOfRound.Instance.randomMapSeed + Time.frameCount);
-        var players = StartOfRound.Instance.allPlayerScripts;
         for (var index = 0; index < players.Length; index++)
-            if (players[index].isPlayerControlled && Vector3.Distance(players[index].transform.position, teleportOutPosition.position) < 1.5f)
-                TeleportPlayerOutWithInverseTeleporter(index, nodes[random.Next(nodes.Length)].transform.position);
+            if (players[index].isPlayerControlled && (players[index].IsOwner || !IsSpawned) && Vector3.Distance(players[index].transform.position, teleportOutPosition.position) < 1.5f)
+            {
+                var to = nodes[random.Next(nodes.Length)].transform.position;
+                TeleportPlayerOutWithInverseTeleporter(index, to);
+                if (IsSpawned) TellOut(index, to, NetworkManager.LocalClientId);
+            }
+    }
+
+    private void TellOut(int index, Vector3 to, ulong from)
+    {
+        var network = NetworkManager;
+        foreach (var client in network.Others.Where(c => c != from))
+            network.Send(OutMessage, client, w => { w.WriteValueSafe(NetworkObjectId); w.WriteValueSafe(index); w.WriteValueSafe(to); });
+    }
+
+    /// <summary>The host applies the teleport of a player its owner sent and passes it on; a client the host's.</summary>
+    private static void ReceiveOut(ulong sender, FastBufferReader reader)
+    {
+        reader.ReadValueSafe(out ulong id); reader.ReadValueSafe(out int index); reader.ReadValueSafe(out Vector3 to);
+        var player = StartOfRound.Instance.allPlayerScripts[index];
+        if ((player.IsServer && player.OwnerClientId != sender) || !new NetworkObjectReference { NetworkObjectId = id }.TryGet(out var o) || o.GetComponent<ShipTeleporter>() is not { } pad) return;
+        pad.TeleportPlayerOutWithInverseTeleporter(index, to);
+        if (pad.IsServer) pad.TellOut(index, to, sender);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

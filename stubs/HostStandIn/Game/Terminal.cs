@@ -101,11 +101,25 @@ public class Terminal : NetworkBehaviour
         currentText = screenText.text; textAdded = 0;
     }
 
-    /// <summary>Sets the balance; a negative count leaves the number of items in the dropship as it is.</summary>
+    const string CreditsMessage = "Terminal.Credits";
+
+    /// <summary>Sets the balance, on the server and its clients; a negative count leaves the number of items in the dropship as it is.</summary>
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int itemsInShip)
     {
         groupCredits = newGroupCredits;
         if (itemsInShip >= 0) numberOfItemsInDropship = itemsInShip;
+        if (!IsServer) return;
+        foreach (var id in NetworkManager.ConnectedClientsIds)
+            if (id != NetworkManager.LocalClientId) NetworkManager.Send(CreditsMessage, id, w => { w.WriteValueSafe(newGroupCredits); w.WriteValueSafe(itemsInShip); });
+    }
+
+    public override void OnNetworkSpawn()
+    {
+        if (!IsServer) NetworkManager.CustomMessagingManager.RegisterNamedMessageHandler(CreditsMessage, (_, reader) =>
+        {
+            reader.ReadValueSafe(out int credits); reader.ReadValueSafe(out int items);
+            SyncGroupCreditsClientRpc(credits, items);
+        });
     }
 
     /// <summary>The example host's typing: puts the text after the current screen and submits it; returns the reply (empty when nobody uses the terminal).</summary>
