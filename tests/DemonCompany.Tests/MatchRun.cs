@@ -106,4 +106,19 @@ public abstract class MatchRun : IAsyncLifetime
         a.Send("press F6");
         return (a, b, state);
     }
+
+    /// <summary>A crewmate picks up the nearest Big bolt in the landed level and carries it into the ship: out of the
+    /// facility past the floor's edge, up to the moon's ground, round to the ship's door and in. Returns its value.</summary>
+    protected static int CarryScrapIntoShip(HostProcess crew)
+    {
+        crew.Expect(@"\[level\] moon 2 .*landed, doors open, [1-9]\d* tiles", "level");
+        var at = crew.Send("near Big bolt").Expect(@"\[player\] at \((\S+), (\S+), (\S+)\)");
+        var value = int.Parse(crew.Send("pick Big bolt").Expect(@"holding Big bolt \(value (\d+)\)").Groups[1].Value);
+        crew.Send(Walk(55 - P(at, 1), 0, 30 - P(at, 3)), Walk(0, 0.1f - P(at, 2), 0), "walk -54.5 0 0", "walk 0 0 -28", "wait 1");
+        crew.Send("look").Expect(@"\[look\] player holds Big bolt, in the ship");
+        return value;
+    }
+
+    protected static float P(System.Text.RegularExpressions.Match m, int i) => float.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
+    protected static string Walk(float x, float y, float z) => FormattableString.Invariant($"walk {x} {y} {z}");
 }

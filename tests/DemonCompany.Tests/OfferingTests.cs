@@ -1,4 +1,3 @@
-using System.Globalization;
 using DemonCompany.Shared.Contracts;
 using Xunit;
 
@@ -13,14 +12,8 @@ public sealed class OfferingTests : MatchRun
         var (a, _, _) = await Launch(crewA: "");
         Until(s => s.Phase == MatchPhase.Playing);
         var crew = Crew["A"];
-        crew.Expect(@"\[level\] moon 2 .*landed, doors open, [1-9]\d* tiles", "level");
-        var at = crew.Send("near Big bolt").Expect(@"\[player\] at \((\S+), (\S+), (\S+)\)");
-        float P(int i) => float.Parse(at.Groups[i].Value, CultureInfo.InvariantCulture);
-        var value = int.Parse(crew.Send("pick Big bolt").Expect(@"holding Big bolt \(value (\d+)\)").Groups[1].Value);
+        var value = CarryScrapIntoShip(crew);
         Assert.InRange(value, 20, 60);
-        // Out of the facility past the floor's edge, up to the moon's ground, round to the ship's door and in.
-        crew.Send(FormattableString.Invariant($"walk {55 - P(1)} 0 {30 - P(3)}"), FormattableString.Invariant($"walk 0 {0.1f - P(2)} 0"), "walk -54.5 0 0", "walk 0 0 -28");
-        crew.Send("wait 1", "look").Expect(@"\[look\] player holds Big bolt, in the ship");
         crew.Send("drop tray").Expect(@"\[player\] dropped Big bolt");
         var state = Until(s => s.Offerings.Values.Any(o => o.Consumed));
         Assert.Equal(value, state.Teams["A"].Credits);

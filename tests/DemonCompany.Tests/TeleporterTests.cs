@@ -1,4 +1,3 @@
-using System.Globalization;
 using DemonCompany.Shared.Contracts;
 using Xunit;
 
@@ -15,19 +14,12 @@ public sealed class TeleporterTests : MatchRun
         var (a, _, _) = await Launch(crewA: "");
         Until(s => s.Phase == MatchPhase.Playing);
         var crew = Crew["A"];
-        crew.Expect(@"\[level\] moon 2 .*landed, doors open, [1-9]\d* tiles", "level");
-        var at = crew.Send("near Big bolt").Expect(@"\[player\] at \((\S+), (\S+), (\S+)\)");
-        crew.Send("pick Big bolt").Expect(@"\[player\] holding Big bolt");
-        // Out of the facility past the floor's edge, up to the moon's ground, in at the ship's door and onto the inverse pad.
-        crew.Send(Walk(55 - P(at, 1), 0, 30 - P(at, 3)), Walk(0, 0.1f - P(at, 2), 0), "walk -54.5 0 0", "walk 0 0 -28", "wait 1");
-        at = crew.Send("look").Expect(@"player at \((\S+), (\S+), (\S+)\)");
+        CarryScrapIntoShip(crew);
+        var at = crew.Send("look").Expect(@"player at \((\S+), (\S+), (\S+)\)");
         crew.Send(Walk(2.4f - P(at, 1), 0, 1 - P(at, 3)), "look").Expect(@"\[look\] player holds Big bolt, in the ship");
         crew.Send("teleport inverse", "wait 1", "look").Expect(@"\[look\] player holds Big bolt, inside the facility");
         a.Expect(@"\[look\] slot 1 holds Big bolt, inside the facility", "look");
     }
-
-    static float P(System.Text.RegularExpressions.Match m, int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
-    static string Walk(float x, float y, float z) => FormattableString.Invariant($"walk {x} {y} {z}");
 
     [Fact]
     public async Task The_return_beam_drops_held_scrap_until_the_team_buys_the_teleporter_upgrade()
