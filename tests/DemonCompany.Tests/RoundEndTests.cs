@@ -19,8 +19,9 @@ public sealed class RoundEndTests : MatchRun
         b.Expect($"Spawn origin=Natural id={id} enemy=Crawler");
         var mirror = b.Expect(@"\[enemy\] Crawler at (\(.*\)), day (\S+)");
         Assert.Equal(reference.Groups[1].Value, mirror.Groups[1].Value);
-        // Each prints at the end of its frame (a frame is at most a day-second at speed 10); B waits for its clock, less 0.25.
-        Assert.InRange(Day(mirror.Groups[2].Value), Day(reference.Groups[2].Value) - 1.25f, Day(reference.Groups[2].Value) + 3);
+        // Each prints at the end of its frame (a frame is at most a day-second at speed 10); B waits for its clock, less 0.25,
+        // or spawns as soon as the record arrives through the coordinator (up to 1.5 s later: 15 day-seconds at this speed).
+        Assert.InRange(Day(mirror.Groups[2].Value), Day(reference.Groups[2].Value) - 1.25f, Day(reference.Groups[2].Value) + 15);
         // Between the first spawn time (day 60) and the next (120), each holds A's two enemies: B's own spawners are off.
         foreach (var host in new[] { a, b })
             Assert.Equal("2", host.Expect(@"\[clock\] day (6[5-9]|[7-9]\d|1[01]\d)\.\d+ of 900, speed 10, (\d+) enemies$", "clock").Groups[2].Value);
