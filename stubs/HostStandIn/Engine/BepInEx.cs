@@ -148,25 +148,29 @@ internal static class Toml
     {
         null => "",
         bool b => b ? "true" : "false",
-        string s => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t"),
+        string s => Escape(s),
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString() ?? ""
     };
     internal static object? Read(string text, Type type)
     {
-        if (type == typeof(string))
-        {
-            var s = new StringBuilder();
-            for (int i = 0; i < text.Length; i++)
-            {
-                if (text[i] != '\\' || i + 1 == text.Length) { s.Append(text[i]); continue; }
-                var c = text[++i];
-                s.Append(c switch { 'n' => '\n', 'r' => '\r', 't' => '\t', _ => c });
-            }
-            return s.ToString();
-        }
+        if (type == typeof(string)) return Unescape(text);
         if (type == typeof(bool)) return bool.Parse(text);
         if (type.IsEnum) return Enum.Parse(type, text, true);
         return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>Backslash escapes for backslash, tab and line breaks (also the save files' text).</summary>
+    internal static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r");
+    internal static string Unescape(string s)
+    {
+        var b = new StringBuilder();
+        for (int i = 0; i < s.Length; i++)
+        {
+            if (s[i] != '\\' || i + 1 == s.Length) { b.Append(s[i]); continue; }
+            var c = s[++i];
+            b.Append(c switch { 't' => '\t', 'n' => '\n', 'r' => '\r', _ => c });
+        }
+        return b.ToString();
     }
 }

@@ -1,5 +1,6 @@
 // Stands in for Easy Save 3 (ES3), the game's save library: a file-backed key/value store.
 using System;
+using BepInEx.Configuration;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,7 +29,7 @@ public class ES3File
         foreach (var line in File.ReadAllLines(_path))
         {
             var parts = line.Split('\t');
-            if (parts.Length == 3) _values[Unescape(parts[0])] = parts[2];
+            if (parts.Length == 3) _values[Toml.Unescape(parts[0])] = parts[2];
         }
     }
 
@@ -42,13 +43,13 @@ public class ES3File
     public void Sync()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        File.WriteAllLines(_path, _values.Select(p => Escape(p.Key) + "\t" + "v1" + "\t" + p.Value));
+        File.WriteAllLines(_path, _values.Select(p => Toml.Escape(p.Key) + "\t" + "v1" + "\t" + p.Value));
     }
 
     static string Encode(object? value) => value switch
     {
         null => "~",
-        string s => "s" + Escape(s),
+        string s => "s" + Toml.Escape(s),
         IFormattable f => "v" + f.ToString(null, CultureInfo.InvariantCulture),
         _ => "v" + value
     };
@@ -59,24 +60,11 @@ public class ES3File
         var body = text.Substring(1);
         switch (text[0])
         {
-            case 's': return Unescape(body);
+            case 's': return Toml.Unescape(body);
                 default:
                 if (type == typeof(bool)) return bool.Parse(body);
                 if (type.IsEnum) return Enum.Parse(type, body);
                 return Convert.ChangeType(body, type, CultureInfo.InvariantCulture);
         }
-    }
-
-    static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r", "\\r");
-    static string Unescape(string s)
-    {
-        var b = new StringBuilder();
-        for (int i = 0; i < s.Length; i++)
-        {
-            if (s[i] != '\\' || i + 1 == s.Length) { b.Append(s[i]); continue; }
-            var c = s[++i];
-            b.Append(c switch { 't' => '\t', 'n' => '\n', 'r' => '\r', _ => c });
-        }
-        return b.ToString();
     }
 }
