@@ -60,6 +60,7 @@ public sealed class HostProcess : IDisposable
     {
         Send("quit").Expect(@"^\[host\] quit");
         Assert.True(_process.WaitForExit(10_000));
+        Assert.True(_process.ExitCode == 0, string.Join("\n", _seen));
         return string.Join("\n", _seen);
     }
 

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -29,16 +28,8 @@ public class PluginTests
         var game = Path.Combine(Path.GetTempPath(), "dc-host-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(game, "BepInEx", "config", configFile), config);
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { HostProcess.ExampleHost(), "--game", game }) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var errors = process.StandardError.ReadToEndAsync();
-        foreach (var line in script.Append("quit")) process.StandardInput.WriteLine(line);
-        process.StandardInput.Close();
-        if (!process.WaitForExit(60_000)) { process.Kill(true); Assert.Fail("The example host did not quit:\n" + output.Result); }
-        Assert.True(process.ExitCode == 0, output.Result + errors.Result);
-        return (output.Result + errors.Result, game);
+        using var host = new HostProcess(game, null);
+        return (host.Send(script).Quit(), game);
     }
 
     [Fact]
