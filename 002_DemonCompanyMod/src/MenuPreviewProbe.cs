@@ -18,11 +18,31 @@ internal sealed class MenuPreviewProbe : MonoBehaviour
     private readonly DemonMenu _menu = new();
     private readonly MenuState _state = new() { Preview = true, Connected = true, IsDemon = true, IsDead = id => id == 3 };
 
+    /// <summary>Steps the walk by hand (C# cannot yield inside a try that has a catch): a step that throws ends it in one
+    /// failure line. After its last line the probe stops drawing and removes itself.</summary>
     private IEnumerator Start()
     {
-        var folder = Path.Combine(Paths.ConfigPath, "DemonCompany", "ui-previews", "preview-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        // Each page is named, set up and drawn for a few frames before its capture.
+        var walk = Walk();
+        string? failure = null;
+        while (true)
+        {
+            try { if (!walk.MoveNext()) break; }
+            catch (Exception ex) { failure = ex.ToString(); break; }
+            yield return walk.Current;
+        }
+        if (failure == null) GameRuntime.Instance?.Log.LogInfo("UNITY_UI_PREVIEW_OK pages=" + _pages + " frames=" + _menu.DrawnFrames + " folder=" + _folder);
+        else GameRuntime.Instance?.Log.LogError("UNITY_UI_PREVIEW_FAILED " + failure);
+        Destroy(this);
+    }
+
+    private string _folder = "";
+    private int _pages;
+
+    private IEnumerator Walk()
+    {
+        _folder = Path.Combine(Paths.ConfigPath, "DemonCompany", "ui-previews", "preview-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(_folder);
+        // Each page is named, set up and drawn for a few frames before its capture; a page that draws no frame fails.
         var pages = new (string Name, MatchPhase Phase, int Page, int Category, bool Practice)[]
         {
             ("arsenal-summons", MatchPhase.Playing, 0, 0, false), ("arsenal-support", MatchPhase.Playing, 0, 1, false),
@@ -35,12 +55,14 @@ internal sealed class MenuPreviewProbe : MonoBehaviour
             _state.View = DemonstrationView(page.Phase);
             _state.Practice = page.Practice;
             _menu.PreviewPage(page.Page, page.Category);
+            var frames = _menu.DrawnFrames;
             yield return new WaitForSecondsRealtime(.3f);
             yield return new WaitForEndOfFrame();
-            ScreenCapture.CaptureScreenshot(Path.Combine(folder, page.Name + ".png"));
+            if (_menu.DrawnFrames == frames) throw new InvalidOperationException("Page " + page.Name + " drew no frame.");
+            ScreenCapture.CaptureScreenshot(Path.Combine(_folder, page.Name + ".png"));
         }
+        _pages = pages.Length;
         yield return null;
-        GameRuntime.Instance?.Log.LogInfo("UNITY_UI_PREVIEW_OK pages=" + pages.Length + " frames=" + _menu.DrawnFrames + " folder=" + folder);
     }
 
     private void OnGUI() { if (_state.View != null) _menu.Draw(_state); }
