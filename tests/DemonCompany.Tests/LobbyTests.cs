@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using DemonCompany.Coordinator;
 using DemonCompany.Shared;
+using DemonCompany.Shared.Contracts;
 using Xunit;
 
 namespace DemonCompany.Tests;
@@ -58,12 +59,30 @@ public sealed class LobbyTests : IAsyncDisposable
     }
 
     [Fact]
-    public async Task Ready_is_refused_while_a_connected_player_lacks_the_mod()
+    public async Task Ready_is_refused_while_a_connected_player_lacks_the_mod_and_accepted_once_that_player_has_left()
     {
         var (host, address) = await HostA();
-        Start("bare", "", "--no-plugins", "--join", address).Expect("joined the lobby as client 1");
+        var bare = Start("bare", "", "--no-plugins", "--join", address);
+        bare.Expect("joined the lobby as client 1");
         host.Send("type dvd ready");
         host.Expect("Commande refusee : Every connected player must have DemonCompany enabled.");
+        Team(t => t.Players.Count == 2);
+        bare.Quit();
+        // Its slot is freed: the roster the coordinator holds is the demon alone again, whose ready is accepted.
+        Team(t => t.Players.Count == 1);
+        host.Send("type dvd ready");
+        Assert.True(Team(t => t.Ready).Ready);
+    }
+
+    /// <summary>Team A as the coordinator has saved it, once it satisfies the condition (30 s at most).</summary>
+    TeamState Team(Func<TeamState, bool> condition)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(100))
+        {
+            var team = Wire.Decode<MatchFile>(File.ReadAllText(Path.Combine(_folder, "match.json"))).State.Teams["A"];
+            if (condition(team)) return team;
+        }
+        throw new TimeoutException("Team A's saved state did not get there.");
     }
 
     [Fact]

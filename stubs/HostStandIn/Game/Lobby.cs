@@ -36,6 +36,7 @@ public class GameNetworkManager : MonoBehaviour
         gameHasStarted = false;
         StartOfRound.Instance?.OnHostStarted();
         NetworkManager.Singleton.OnClientConnectedCallback += _ => SendPlayers();
+        NetworkManager.Singleton.OnClientDisconnectCallback += _ => SendPlayers();
         NetworkManager.Singleton.CustomMessagingManager.RegisterNamedMessageHandler(LifeMessage, ReceiveLife);
     }
 

@@ -49,6 +49,20 @@ public class StartOfRound : NetworkBehaviour
         LoadUnlockables();
         OnPlayerConnected(NetworkManager.Singleton.LocalClientId);
         NetworkManager.Singleton.OnClientConnectedCallback += OnPlayerConnected;
+        NetworkManager.Singleton.OnClientDisconnectCallback += OnPlayerDC;
+    }
+
+    /// <summary>A client left: its player slot is freed (neither controlled nor dead) and the counts are taken again.</summary>
+    public void OnPlayerDC(ulong clientId)
+    {
+        if (!fullyLoadedPlayers.Remove(clientId)) return;
+        foreach (var player in allPlayerScripts.Where(p => p.actualClientId == clientId))
+        {
+            player.isPlayerControlled = false; player.isPlayerDead = false; player.actualClientId = 0;
+            player.NetworkObject.ChangeOwnership(NetworkManager.ServerClientId);
+        }
+        connectedPlayersAmount = fullyLoadedPlayers.Count - 1;
+        livingPlayers = allPlayerScripts.Count(p => p.isPlayerControlled);
     }
 
     /// <summary>A client joined: it takes the first free player slot at its spawn position.</summary>
