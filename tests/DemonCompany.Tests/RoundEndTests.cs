@@ -52,7 +52,14 @@ public sealed class RoundEndTests : MatchRun
     [Fact]
     public async Task Three_rounds_ended_by_the_day_clock_lead_to_the_results_page_and_final_scores()
     {
-        var (a, b, _) = await Launch();
+        Options.Products.ForEach(p => p.Price = 0);
+        var (a, b, _) = await Launch(crewB: "");
+        // In round 1 A's bought Crawler kills B's crewmate, who is not revived: one death in the whole match.
+        Until(s => s.Phase == MatchPhase.Playing);
+        a.Send("type dvd buy crawler");
+        Crew["B"].Expect(@"\[enemy\] Crawler at");
+        Crew["B"].Send("die Crawler").Expect(@"\[life\] slot 1 \(me\) dead");
+        Until(s => s.Rounds[0].Scores["B"].Deaths == 1);
         a.Send("clock 300"); b.Send("clock 300");
         for (var round = 2; ; round++)
         {
@@ -70,11 +77,13 @@ public sealed class RoundEndTests : MatchRun
         var state = Until(s => s.Phase == MatchPhase.Finished);
         Assert.Equal([2, 4, 7], state.Rounds.Select(r => r.Moon));
         Assert.All(state.Rounds, r => Assert.All(r.EndTimes.Values, time => Assert.Equal(900, time, 0)));
+        Assert.Equal([1, 0, 0], state.Rounds.Select(r => r.Scores["B"].Deaths));
         foreach (var host in new[] { a, b })
         {
             host.Send("leave", "press F6");
             host.Expect(@"\[screen\] .*SCORE FINAL", "screen");
-            host.Expect(@"\[screen\] .*Égalité\. Le duel reste entier\.", "screen");
+            host.Expect(@"\[screen\] .*Victoire de l’équipe A\.", "screen");
+            host.Expect(@"\[screen\] .*Morts  1", "screen");
         }
     }
 

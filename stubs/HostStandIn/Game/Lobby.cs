@@ -88,11 +88,9 @@ public class GameNetworkManager : MonoBehaviour
         var p = ship.allPlayerScripts[slot];
         if (!NetworkManager.Singleton.IsServer) _seenDead[p] = dead;
         if (dead == p.isPlayerDead || (!dead && p == localPlayerController)) return;
+        if (!dead) { ship.Revive(p, at); return; }
         p.TeleportPlayer(at);
-        if (dead) { p.KillPlayer(new Vector3()); return; }
-        p.isPlayerDead = false; p.isPlayerControlled = true; p.health = 100;
-        if (p.deadBody != null) { Destroy(p.deadBody.gameObject); p.deadBody = null; }
-        ship.livingPlayers++; ship.allPlayersDead = false;
+        p.KillPlayer(new Vector3());
     }
 
     /// <summary>The host tells every client who holds each player slot (its client id, controlled, dead).</summary>

@@ -184,7 +184,8 @@ public class StartOfRound : NetworkBehaviour
         ShipHasLeft();
     }
 
-    /// <summary>Back in orbit: the level and its scene are unloaded, players left on the moon die, the game is saved.</summary>
+    /// <summary>Back in orbit: the level and its scene are unloaded, players left on the moon die, then every dead player is
+    /// back in the ship for the next day; the game is saved.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipHasLeft()
     {
@@ -195,7 +196,18 @@ public class StartOfRound : NetworkBehaviour
         RoundManager.Instance.UnloadSceneObjectsEarly();
         UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(currentLevel.PlanetName);
         if (!allPlayersDead) daysPlayersSurvivedInARow++;
+        for (var slot = 0; slot < allPlayerScripts.Length; slot++)
+            if (allPlayerScripts[slot].isPlayerDead) Revive(allPlayerScripts[slot], playerSpawnPositions[slot % playerSpawnPositions.Length].position);
         if (IsServer) GameNetworkManager.Instance.SaveGameValues();
+    }
+
+    /// <summary>The player stands alive at that place, controlled, at full health; its body is gone.</summary>
+    internal void Revive(PlayerControllerB player, Vector3 at)
+    {
+        player.TeleportPlayer(at);
+        player.isPlayerDead = false; player.isPlayerControlled = true; player.health = 100;
+        if (player.deadBody != null) { Destroy(player.deadBody.gameObject); player.deadBody = null; }
+        livingPlayers++; allPlayersDead = false;
     }
 
     /// <summary>Spawns the unlocked furniture out of storage; what the save has bought, stored or moved is read first.</summary>
