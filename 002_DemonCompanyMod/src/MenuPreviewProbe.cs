@@ -30,27 +30,26 @@ internal sealed class MenuPreviewProbe : MonoBehaviour
             catch (Exception ex) { failure = ex.ToString(); break; }
             yield return walk.Current;
         }
-        if (failure == null) GameRuntime.Instance?.Log.LogInfo("UNITY_UI_PREVIEW_OK pages=" + _pages + " frames=" + _menu.DrawnFrames + " folder=" + _folder);
+        if (failure == null) GameRuntime.Instance?.Log.LogInfo("UNITY_UI_PREVIEW_OK pages=" + Pages.Length + " frames=" + _menu.DrawnFrames + " folder=" + _folder);
         else GameRuntime.Instance?.Log.LogError("UNITY_UI_PREVIEW_FAILED " + failure);
         Destroy(this);
     }
 
-    private string _folder = "";
-    private int _pages;
+    private readonly string _folder = Path.Combine(Paths.ConfigPath, "DemonCompany", "ui-previews", "preview-" + Guid.NewGuid().ToString("N"));
+
+    // Each page is named, set up and drawn for a few frames before its capture; a page that draws no frame fails.
+    private static readonly (string Name, MatchPhase Phase, int Page, int Category, bool Practice)[] Pages =
+    {
+        ("arsenal-summons", MatchPhase.Playing, 0, 0, false), ("arsenal-support", MatchPhase.Playing, 0, 1, false),
+        ("arsenal-catalogue", MatchPhase.Playing, 0, 2, false), ("crew", MatchPhase.Playing, 1, 0, false),
+        ("journal", MatchPhase.Playing, 2, 0, false), ("moons", MatchPhase.Selection, 0, 0, false),
+        ("results", MatchPhase.Finished, 0, 0, false), ("practice", MatchPhase.Playing, 0, 0, true),
+    };
 
     private IEnumerator Walk()
     {
-        _folder = Path.Combine(Paths.ConfigPath, "DemonCompany", "ui-previews", "preview-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(_folder);
-        // Each page is named, set up and drawn for a few frames before its capture; a page that draws no frame fails.
-        var pages = new (string Name, MatchPhase Phase, int Page, int Category, bool Practice)[]
-        {
-            ("arsenal-summons", MatchPhase.Playing, 0, 0, false), ("arsenal-support", MatchPhase.Playing, 0, 1, false),
-            ("arsenal-catalogue", MatchPhase.Playing, 0, 2, false), ("crew", MatchPhase.Playing, 1, 0, false),
-            ("journal", MatchPhase.Playing, 2, 0, false), ("moons", MatchPhase.Selection, 0, 0, false),
-            ("results", MatchPhase.Finished, 0, 0, false), ("practice", MatchPhase.Playing, 0, 0, true),
-        };
-        foreach (var page in pages)
+        foreach (var page in Pages)
         {
             _state.View = DemonstrationView(page.Phase);
             _state.Practice = page.Practice;
@@ -61,7 +60,6 @@ internal sealed class MenuPreviewProbe : MonoBehaviour
             if (_menu.DrawnFrames == frames) throw new InvalidOperationException("Page " + page.Name + " drew no frame.");
             ScreenCapture.CaptureScreenshot(Path.Combine(_folder, page.Name + ".png"));
         }
-        _pages = pages.Length;
         yield return null;
     }
 

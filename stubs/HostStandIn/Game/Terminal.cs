@@ -109,8 +109,7 @@ public class Terminal : NetworkBehaviour
         groupCredits = newGroupCredits;
         if (itemsInShip >= 0) numberOfItemsInDropship = itemsInShip;
         if (!IsServer) return;
-        foreach (var id in NetworkManager.ConnectedClientsIds)
-            if (id != NetworkManager.LocalClientId) NetworkManager.Send(CreditsMessage, id, w => { w.WriteValueSafe(newGroupCredits); w.WriteValueSafe(itemsInShip); });
+        foreach (var id in NetworkManager.Others) NetworkManager.Send(CreditsMessage, id, w => { w.WriteValueSafe(newGroupCredits); w.WriteValueSafe(itemsInShip); });
     }
 
     public override void OnNetworkSpawn()
