@@ -52,10 +52,9 @@ public sealed class LobbyTests : IAsyncDisposable
         crew.Send("type dvd ready");
         host.Expect("Commande refusee : Seul le demon peut valider l'equipe.");
         crew.Send("press F6");
-        crew.Send("wait 0.5");
-        crew.Send("screen");
-        crew.Expect(@"\[screen\] .*2 membres");
-        crew.Expect(@"\[screen\] .*Commande refusee : Seul le demon peut valider l'equipe\.");
+        crew.Expect(@"\[screen\] .*2 membres", "screen");
+        // The host's answer reaches the crewmate with its next published state: look again until it is drawn.
+        crew.Expect(@"\[screen\] .*Commande refusee : Seul le demon peut valider l'equipe\.", "screen");
     }
 
     [Fact]
