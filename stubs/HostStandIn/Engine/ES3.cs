@@ -1,12 +1,11 @@
 // Stands in for Easy Save 3 (ES3), the game's save library: a file-backed key/value store.
 using System;
-using BepInEx.Configuration;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
+using BepInEx.Configuration;
 using UnityEngine;
 
 /// <summary>Easy Save: a file of "key\tv1\tvalue" lines (primitive values and strings); relative paths sit under

@@ -75,8 +75,7 @@ public class GameNetworkManager : MonoBehaviour
         _seenDead[p] = p.isPlayerDead;
         using var writer = new FastBufferWriter(32, Unity.Collections.Allocator.Temp, 256);
         writer.WriteValueSafe(System.Array.IndexOf(StartOfRound.Instance.allPlayerScripts, p)); writer.WriteValueSafe(p.isPlayerDead); writer.WriteValueSafe(p.transform.position);
-        foreach (var id in network.IsServer ? network.ConnectedClientsIds : new[] { NetworkManager.ServerClientId })
-            if (id != network.LocalClientId) network.CustomMessagingManager.SendNamedMessage(LifeMessage, id, writer);
+        foreach (var id in network.Others) network.CustomMessagingManager.SendNamedMessage(LifeMessage, id, writer);
     }
 
     /// <summary>Another installation's death is played here (a body where the player fell); a revival is copied to every
@@ -100,8 +99,7 @@ public class GameNetworkManager : MonoBehaviour
         using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp, 4096);
         foreach (var p in StartOfRound.Instance.allPlayerScripts)
         { writer.WriteValueSafe(p.actualClientId); writer.WriteValueSafe(p.isPlayerControlled); writer.WriteValueSafe(p.isPlayerDead); }
-        foreach (var id in network.ConnectedClientsIds)
-            if (id != network.LocalClientId) network.CustomMessagingManager.SendNamedMessage(PlayersMessage, id, writer);
+        foreach (var id in network.Others) network.CustomMessagingManager.SendNamedMessage(PlayersMessage, id, writer);
     }
 
     void ReceivePlayers(ulong sender, FastBufferReader reader)

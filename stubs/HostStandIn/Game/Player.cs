@@ -158,7 +158,7 @@ public class PlayerControllerB : NetworkBehaviour
         using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);
         writer.WriteValueSafe(Array.IndexOf(StartOfRound.Instance.allPlayerScripts, this)); writer.WriteValueSafe(item.NetworkObjectId);
         writer.WriteValueSafe(grab); writer.WriteValueSafe(placed); writer.WriteValueSafe(at);
-        foreach (var id in IsServer ? network.ConnectedClientsIds.Where(id => id != network.LocalClientId && id != actualClientId) : new[] { NetworkManager.ServerClientId })
+        foreach (var id in network.Others.Where(id => !IsServer || id != actualClientId))
             network.CustomMessagingManager.SendNamedMessage(ItemMessage, id, writer);
     }
 

@@ -229,8 +229,7 @@ public class RoundManager : NetworkBehaviour
         using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp, 1 << 16);
         writer.WriteValueSafe(Math.Min(spawnedScrap.Length, allScrapValue.Length));
         for (var index = 0; index < spawnedScrap.Length && index < allScrapValue.Length; index++) { writer.WriteValueSafe(spawnedScrap[index].NetworkObjectId); writer.WriteValueSafe(allScrapValue[index]); }
-        foreach (var id in NetworkManager.ConnectedClientsIds)
-            if (id != NetworkManager.LocalClientId) NetworkManager.CustomMessagingManager.SendNamedMessage(ScrapValuesMessage, id, writer);
+        foreach (var id in NetworkManager.Others) NetworkManager.CustomMessagingManager.SendNamedMessage(ScrapValuesMessage, id, writer);
     }
 
     const string ScrapValuesMessage = "RoundManager.ScrapValues";

@@ -61,8 +61,7 @@ public class StartOfRound : NetworkBehaviour
             player.isPlayerControlled = false; player.isPlayerDead = false; player.actualClientId = 0;
             player.NetworkObject.ChangeOwnership(NetworkManager.ServerClientId);
         }
-        connectedPlayersAmount = fullyLoadedPlayers.Count - 1;
-        livingPlayers = allPlayerScripts.Count(p => p.isPlayerControlled);
+        CountPlayers();
     }
 
     /// <summary>A client joined: it takes the first free player slot at its spawn position.</summary>
@@ -77,8 +76,16 @@ public class StartOfRound : NetworkBehaviour
         player.TeleportPlayer(playerSpawnPositions[slot % playerSpawnPositions.Length].position);
         if (clientId == NetworkManager.Singleton.LocalClientId) GameNetworkManager.Instance.localPlayerController = player;
         fullyLoadedPlayers.Add(clientId);
-        if (clientId != NetworkManager.Singleton.LocalClientId) TellClients(0, clientId);
-        if (clientId != NetworkManager.Singleton.LocalClientId && FindObjectOfType<Terminal>() is { } terminal) terminal.SyncGroupCreditsClientRpc(terminal.groupCredits, -1);
+        if (clientId != NetworkManager.Singleton.LocalClientId)
+        {
+            TellClients(0, clientId);
+            if (FindObjectOfType<Terminal>() is { } terminal) terminal.SyncGroupCreditsClientRpc(terminal.groupCredits, -1);
+        }
+        CountPlayers();
+    }
+
+    private void CountPlayers()
+    {
         connectedPlayersAmount = fullyLoadedPlayers.Count - 1;
         livingPlayers = allPlayerScripts.Count(p => p.isPlayerControlled);
     }
@@ -158,8 +165,8 @@ public class StartOfRound : NetworkBehaviour
         if (network == null || !network.IsServer) return;
         using var writer = new FastBufferWriter(16, Unity.Collections.Allocator.Temp);
         writer.WriteValueSafe(kind); writer.WriteValueSafe(currentLevelID); writer.WriteValueSafe(randomMapSeed);
-        foreach (var id in network.ConnectedClientsIds)
-            if (id != network.LocalClientId && (only ?? id) == id) network.CustomMessagingManager.SendNamedMessage(ShipMessage, id, writer);
+        foreach (var id in network.Others)
+            if ((only ?? id) == id) network.CustomMessagingManager.SendNamedMessage(ShipMessage, id, writer);
     }
 
     public void EndGameServerRpc(int playerClientId)
