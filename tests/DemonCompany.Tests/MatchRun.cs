@@ -41,6 +41,8 @@ public abstract class MatchRun : IAsyncLifetime
         _hosts.Add(host);
         Addresses[team] = host.Expect(@"lobby listens on (\S+)").Groups[1].Value;
         host.Expect(@"Coordinator connected\.");
+        // The host answers its demon's commands once the coordinator's first view has named the demon.
+        host.Expect(@"\[notice\] DemonCompany.Screen: DEMON " + team);
         return host;
     }
 
