@@ -1,7 +1,6 @@
 using System.Text.RegularExpressions;
 using DemonCompany.Coordinator;
 using DemonCompany.Shared;
-using DemonCompany.Shared.Contracts;
 using Xunit;
 
 namespace DemonCompany.Tests;
@@ -74,15 +73,8 @@ public sealed class LobbyTests : IAsyncDisposable
     }
 
     /// <summary>Team A as the coordinator has saved it, once it satisfies the condition (30 s at most).</summary>
-    TeamState Team(Func<TeamState, bool> condition)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(100))
-        {
-            var team = Wire.Decode<MatchFile>(File.ReadAllText(Path.Combine(_folder, "match.json"))).State.Teams["A"];
-            if (condition(team)) return team;
-        }
-        throw new TimeoutException("Team A's saved state did not get there.");
-    }
+    TeamState Team(Func<TeamState, bool> condition) =>
+        MatchRun.Until(Path.Combine(_folder, "match.json"), s => condition(s.Teams["A"])).Teams["A"];
 
     [Fact]
     public async Task Trust_mode_hosts_save_their_rooms_and_become_A_then_B()

@@ -60,12 +60,15 @@ public abstract class MatchRun : IAsyncLifetime
     }
 
     /// <summary>Waits (30 s at most) until the coordinator's saved state satisfies the condition.</summary>
-    protected MatchState Until(Func<MatchState, bool> condition)
+    protected MatchState Until(Func<MatchState, bool> condition) => Until(StatePath, condition);
+
+    /// <summary>Waits (30 s at most) until the coordinator's state saved at that path satisfies the condition.</summary>
+    internal static MatchState Until(string statePath, Func<MatchState, bool> condition)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(100))
         {
             MatchState state;
-            try { state = Wire.Decode<MatchFile>(File.ReadAllText(StatePath)).State; }
+            try { state = Wire.Decode<MatchFile>(File.ReadAllText(statePath)).State; }
             catch (Exception) { continue; }
             if (condition(state)) return state;
         }
