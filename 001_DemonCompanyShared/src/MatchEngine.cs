@@ -180,10 +180,10 @@ public sealed class MatchEngine
                 RequirePlayable(team); Require(body.Actor != team.Demon && team.Players.Any(p => p.Id == body.Actor), "Only a crewmate can offer scrap.");
                 Require(body.ItemId.Length is > 0 and <= 180 && body.Value > 0 && body.Value <= State.Options.MaximumOfferingValue, "Invalid offering.");
                 // The key has no round part. An item ID stays reserved for the team in later
-                // rounds while its entry remains.
+                // rounds while its entry remains and is not cancelled.
                 var offeringKey = OfferingKey(id, body.ItemId);
-                Require(!State.Offerings.ContainsKey(offeringKey), "This item is already reserved or consumed.");
-                State.Offerings.Add(offeringKey, new OfferingState { Id = message.EventId, Team = id, Round = State.Round, ItemId = body.ItemId, Value = body.Value });
+                Require(!State.Offerings.TryGetValue(offeringKey, out var reserved) || reserved.Cancelled, "This item is already reserved or consumed.");
+                State.Offerings[offeringKey] = new OfferingState { Id = message.EventId, Team = id, Round = State.Round, ItemId = body.ItemId, Value = body.Value };
                 AddDelivery(id, DeliveryKind.ConsumeOffering, message.EventId).ItemId = body.ItemId;
                 break;
             case CommandKind.OfferConsumed:
@@ -225,6 +225,7 @@ public sealed class MatchEngine
                 if (product.Kind == ProductKind.Supplies)
                 {
                     var spawn = new SpawnEvent { Id = message.EventId, Origin = SpawnOrigin.Demon, ResponsibleTeam = id, EnemyType = product.EnemyType, Outside = product.Outside };
+                    Require(!round.Enemies.ContainsKey(spawn.Id), "Spawn already registered.");
                     delivery.Spawn = spawn; round.Enemies.Add(spawn.Id, Wire.Clone(spawn));
                 }
                 else if (product.Kind != ProductKind.Revive) team.Upgrades.Add(new UpgradeState { PurchaseId = message.EventId, Kind = product.Kind, Target = body.Target, Magnitude = product.Magnitude, Round = State.Round, Expires = product.Kind == ProductKind.TemporaryStamina ? now.AddSeconds(product.DurationSeconds) : null });
