@@ -731,6 +731,7 @@ internal sealed class GameRuntime : MonoBehaviour
         _retainedReferenceRound = _departedRound = 0; _deferredDeparture = false;
         _nextConfinementCorrection = 0;
         _hostConnected = false; _offered.Clear(); _lastCarrier.Clear();
+        Faulted = false; Notice = "";
     }
 
     private void OnDestroy() { ResetSession(); _menu?.Dispose(); if (Instance == this) Instance = null; }

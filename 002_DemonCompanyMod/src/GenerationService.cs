@@ -37,7 +37,7 @@ internal sealed class GenerationService
 
     public void Reset()
     {
-        _preexisting.Clear(); _valuesSynced = false; _published = false; _applied = "";
+        _preexisting.Clear(); _valuesSynced = false; _published = false; _applied = ""; _referenceHash = "";
         _pendingVerification = null; _terminalCodes = null; _codesApplied.Clear();
     }
 

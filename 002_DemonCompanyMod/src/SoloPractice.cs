@@ -134,12 +134,14 @@ internal sealed class SoloPractice
 internal static class SoloPracticeProbe
 {
     /// <summary>
-    /// Steps the exercise by hand because C# cannot yield inside a try that has a catch. Any
-    /// exception ends the run with a single failure line instead of escaping the coroutine.
+    /// Steps the exercise, and the routines it yields, by hand because C# cannot yield inside a
+    /// try that has a catch. Any exception ends the run with a single failure line instead of
+    /// escaping the coroutine.
     /// </summary>
     internal static IEnumerator Run(GameRuntime runtime)
     {
         var exercise = Exercise(runtime);
+        var callers = new Stack<IEnumerator>();
         while (true)
         {
             object? current = null;
@@ -159,7 +161,8 @@ internal static class SoloPracticeProbe
                 runtime.Log.LogError("UNITY_SOLO_PRACTICE_FAILED " + failure);
                 yield break;
             }
-            if (!moved) yield break;
+            if (!moved) { if (callers.Count == 0) yield break; exercise = callers.Pop(); continue; }
+            if (current is IEnumerator nested and not CustomYieldInstruction) { callers.Push(exercise); exercise = nested; continue; }
             yield return current;
         }
     }
