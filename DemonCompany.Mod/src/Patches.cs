@@ -366,3 +366,199 @@ internal static class SoloPracticeSavePatch
             saveDirectory, Guid.NewGuid().ToString("N") + ".es3");
     }
 }
+
+[HarmonyPatch(typeof(Terminal), "ParsePlayerSentence")]
+internal static class TerminalCommandsPatch
+{
+    private static readonly List<TerminalNode> Nodes = new();
+    private static bool Prefix(Terminal __instance, ref TerminalNode __result)
+    {
+        var runtime = GameRuntime.Instance;
+        if (runtime?.ModeEnabled != true) return true;
+        string all = __instance.screenText.text;
+        // textAdded counts the characters typed since the prompt, so only the newest input is
+        // parsed. Math.Max keeps Substring in range if textAdded exceeds the text length.
+        string command = all.Substring(Math.Max(0, all.Length - __instance.textAdded)).Trim();
+        if (!command.Equals("dvd", StringComparison.OrdinalIgnoreCase) &&
+            !command.StartsWith("dvd ", StringComparison.OrdinalIgnoreCase)) return true;
+        var node = ScriptableObject.CreateInstance<TerminalNode>();
+        // Each reply is a new ScriptableObject that stays alive until destroyed. The node has
+        // to live while the terminal shows it.
+        node.displayText = runtime.TerminalCommand(command); node.clearPreviousText = true; node.maxCharactersToType = 80;
+        Nodes.Add(node);
+        // The oldest 32 nodes are kept alive and anything older is destroyed, so the number of
+        // live nodes stays bounded.
+        if (Nodes.Count > 32) { UnityEngine.Object.Destroy(Nodes[0]); Nodes.RemoveAt(0); }
+        __result = node; return false;
+    }
+}
+
+[HarmonyPatch(typeof(ShipBuildModeManager), "PlayerMeetsConditionsToBuild")]
+internal static class CabinBuildPatch
+{
+    private static bool Prefix(ref bool __result)
+    {
+        if (GameRuntime.Instance?.ModeEnabled != true) return true;
+        __result = false; return false;
+    }
+}
+
+[HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.StartGame))]
+internal static class StartRoundPatch
+{
+    private static bool Prefix(StartOfRound __instance)
+    {
+        var runtime = GameRuntime.Instance;
+        if (runtime?.ModeEnabled != true) return true;
+        // A blocked launch returns before ConfigureNativeRound. The native round is configured
+        // and generation prepared before StartGame runs.
+        if (!runtime.AllowNativeLaunch || runtime.Faulted) return false;
+        runtime.ConfigureNativeRound(__instance);
+        runtime.Generation.BeforeLanding();
+        return true;
+    }
+}
+
+[HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.StartGameServerRpc))]
+internal static class NativeLeverPatch
+{
+    private static bool Prefix()
+    {
+        var runtime = GameRuntime.Instance;
+        if (runtime?.ModeEnabled != true || runtime.AllowNativeLaunch) return true;
+        // The host cancels the lever start for every client, so a blocked pull does not stay
+        // half-started on their screens.
+        if (runtime.IsHost) UnityEngine.Object.FindObjectOfType<StartMatchLever>()?.CancelStartGameClientRpc();
+        return false;
+    }
+}
+
+[HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ChangeLevelServerRpc))]
+internal static class MoonAuthorityPatch
+{
+    private static bool Prefix(int levelID)
+    {
+        var runtime = GameRuntime.Instance;
+        if (runtime?.ModeEnabled == true)
+            return runtime.IsHost && runtime.View?.Phase == MatchPhase.Loading && runtime.View.Moon == levelID;
+        return true;
+    }
+}
+
+[HarmonyPatch(typeof(StartOfRound), "openingDoorsSequence")]
+internal static class GenerationBarrierPatch
+{
+    private static void Postfix(ref System.Collections.IEnumerator __result)
+    {
+        if (GameRuntime.Instance?.ModeEnabled == true) __result = WaitForVerifiedGeneration(__result);
+    }
+
+    private static System.Collections.IEnumerator WaitForVerifiedGeneration(System.Collections.IEnumerator original)
+    {
+        // The original door sequence does not start until generation is verified and no fault
+        // is set. If either condition never holds, the doors stay shut. The original
+        // enumerator is then replayed step by step, so its own yields still apply.
+        yield return new WaitUntil(() => GameRuntime.Instance?.View?.GenerationVerified == true && GameRuntime.Instance.Faulted == false);
+        while (original.MoveNext()) yield return original.Current;
+    }
+}
+
+[HarmonyPatch(typeof(RoundManager), nameof(RoundManager.SyncScrapValuesClientRpc))]
+internal static class ScrapValuesPatch
+{
+    private static void Postfix(RoundManager __instance)
+    {
+        if (__instance.IsServer && GameRuntime.Instance?.ModeEnabled == true)
+            GameRuntime.Instance.Generation.ScrapValuesSynchronized();
+    }
+}
+
+[HarmonyPatch]
+internal static class EnemyNetworkSpawnPatch
+{
+    private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    {
+        yield return AccessTools.Method(typeof(NetworkObject), nameof(NetworkObject.Spawn), new[] { typeof(bool) });
+        yield return AccessTools.Method(typeof(NetworkObject), nameof(NetworkObject.SpawnWithOwnership), new[] { typeof(ulong), typeof(bool) });
+    }
+    private static bool Prefix(NetworkObject __instance)
+    {
+        var runtime = GameRuntime.Instance;
+        // Non-enemy objects, clients and a disabled mode pass through untouched.
+        if (runtime?.ModeEnabled != true || !runtime.IsHost || __instance.GetComponentInChildren<EnemyAI>() == null) return true;
+        // On a mirror host, an enemy spawned outside a SpawnScope is destroyed instead of
+        // spawned. After a fault, every enemy spawn is suppressed the same way.
+        if (runtime.Faulted || (runtime.IsMirror && SpawnScope.Current == null)) { UnityEngine.Object.Destroy(__instance.gameObject); return false; }
+        return !runtime.Faulted;
+    }
+    private static void Postfix(NetworkObject __instance)
+    {
+        // Only objects that really ended up spawned are registered. IsSpawned is false when
+        // the prefix above cancelled the spawn.
+        if (GameRuntime.Instance?.ModeEnabled == true && GameRuntime.Instance.IsHost && __instance != null && __instance.IsSpawned)
+            GameRuntime.Instance.Spawns.Register(__instance);
+    }
+}
+
+[HarmonyPatch]
+internal static class MirrorSchedulersPatch
+{
+    private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    {
+        foreach (string name in new[] { "SpawnEnemiesOutside", "SpawnDaytimeEnemiesOutside", "SpawnWeedEnemies", "SpawnEnemyFromVent", "SpawnEnemyGameObject" })
+            yield return AccessTools.Method(typeof(RoundManager), name);
+    }
+    private static bool Prefix()
+    {
+        // On a mirror, native enemy schedulers are skipped unless a SpawnScope is active.
+        // Without a mirror, they always run.
+        return GameRuntime.Instance?.IsMirror != true || SpawnScope.Current != null;
+    }
+}
+
+[HarmonyPatch(typeof(EnemyAI), nameof(EnemyAI.SubtractFromPowerLevel))]
+internal static class DemonPowerPatch
+{
+    private static bool Prefix(EnemyAI __instance)
+    {
+        if (GameRuntime.Instance?.ModeEnabled != true) return true;
+        // Demon-origin enemies never subtract from the level's power budget.
+        var tag = __instance.GetComponent<EnemyTag>(); return tag == null || tag.Event.Origin != SpawnOrigin.Demon;
+    }
+}
+
+[HarmonyPatch]
+internal static class DemonStartupRandomPatch
+{
+    private sealed class Snapshot
+    {
+        public UnityEngine.Random.State Random;
+        public int Count;
+    }
+    private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+    {
+        // Each EnemyAI subclass is patched on its own declared Start. DeclaredOnly stops an
+        // inherited Start from being listed once per subclass. A method with no body, such as
+        // an abstract one, cannot be patched, so it is filtered out.
+        return typeof(EnemyAI).Assembly.GetTypes()
+            .Where(type => typeof(EnemyAI).IsAssignableFrom(type))
+            .Select(type => type.GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+            .Where(method => method?.GetMethodBody() != null).Cast<System.Reflection.MethodBase>();
+    }
+    private static void Prefix(EnemyAI __instance, out Snapshot __state)
+    {
+        // A demon-origin enemy's Start may draw from UnityEngine.Random and change
+        // numberOfEnemiesInScene. The RNG state and the count are captured here so both can be
+        // put back afterwards. Native spawn rolls then continue as if that enemy had never
+        // started. Other enemies get a null snapshot and are left alone.
+        __state = __instance.GetComponent<EnemyTag>()?.Event.Origin == SpawnOrigin.Demon && RoundManager.Instance != null
+            ? new Snapshot { Random = UnityEngine.Random.state, Count = RoundManager.Instance.numberOfEnemiesInScene } : null;
+    }
+    private static Exception Finalizer(Exception __exception, Snapshot __state)
+    {
+        // Finalizer runs even when Start throws, so the restore always happens. The original
+        // exception is returned unchanged, so it still propagates.
+        if (__state != null) { UnityEngine.Random.state = __state.Random; RoundManager.Instance.numberOfEnemiesInScene = __state.Count; }
+        return __exception;
+    }
+}
