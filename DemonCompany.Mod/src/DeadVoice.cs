@@ -9,7 +9,7 @@ namespace DemonCompany.Mod;
 /// Emits 16 kHz mono packets of 320 samples (20 ms) tagged with round, player, life and a sequence
 /// that never resets.
 /// </summary>
-internal sealed class DeadVoiceCapture:IMicrophoneSubscriber{readonly object _gate=new();readonly ConcurrentQueue<byte[]> _frames=new();readonly short[] _samples=new short[320];bool _enabled;int _round,_life,_count,_sequence;ulong _player;double _phase,_sum;int _sumCount;
+internal sealed class DeadVoiceCapture:IMicrophoneSubscriber{readonly object _gate=new();readonly ConcurrentQueue<byte[]> _frames=new();readonly short[] _samples=new short[VoicePacket.Samples];bool _enabled;int _round,_life,_count,_sequence;ulong _player;double _phase,_sum;int _sumCount;
 /// <summary>
 /// A change of round, player or life, or disabling, drops partial audio and queued packets.
 /// </summary>
@@ -23,7 +23,7 @@ public void Configure(bool enabled,int round,ulong player,int life){lock(_gate){
  public void ReceiveMicrophoneData(ArraySegment<float> buffer,WaveFormat format){lock(_gate){if(!_enabled||buffer.Array==null||format.Channels<1||format.SampleRate<16_000)return;
  // Mono Dissonance audio can be 48, 44.1, 24 kHz, etc. Average each source frame and emit exact
  // 16 kHz mono PCM through a bounded accumulator; never assume a particular headset/driver rate.
- for(int i=0;i<buffer.Count;i+=format.Channels){_sum+=buffer.Array[buffer.Offset+i];_sumCount++;_phase+=16_000;if(_phase<format.SampleRate)continue;_phase-=format.SampleRate;double sample=Math.Clamp(_sum/_sumCount,-1,1);_sum=0;_sumCount=0;_samples[_count++]=(short)(sample*32767);if(_count==320){_count=0;while(_frames.Count>=4)_frames.TryDequeue(out _);_frames.Enqueue(VoicePacket.Create(_round,_player,_life,++_sequence,_samples));}}}}
+ for(int i=0;i<buffer.Count;i+=format.Channels){_sum+=buffer.Array[buffer.Offset+i];_sumCount++;_phase+=16_000;if(_phase<format.SampleRate)continue;_phase-=format.SampleRate;double sample=Math.Clamp(_sum/_sumCount,-1,1);_sum=0;_sumCount=0;_samples[_count++]=(short)(sample*32767);if(_count==VoicePacket.Samples){_count=0;while(_frames.Count>=4)_frames.TryDequeue(out _);_frames.Enqueue(VoicePacket.Create(_round,_player,_life,++_sequence,_samples));}}}}
 }
 internal sealed class DeadVoicePlayback:IDisposable{readonly GameObject _object;readonly AudioClip _clip;readonly AudioSource _source;readonly DeadVoiceOutput _output;
 /// <summary>

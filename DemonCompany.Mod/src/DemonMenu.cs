@@ -426,7 +426,7 @@ internal sealed class DemonMenu : IDisposable
     /// <summary>
     /// Known ids get fixed display names. Any other product keeps its own name.
     /// </summary>
-    private static string ProductName(ProductDefinition product) => product.Id switch { "crawler" => "Thumper", "dog" => "Eyeless Dog", "stamina" => "Endurance", "boost" => "Montée d’adrénaline", "revive" => "Seconde chance", "teleporter" => "Téléporteur amélioré", _ => product.Name };
+    private static string ProductName(ProductDefinition product) => product.Id switch { "crawler" => "Thumper", "dog" => "Eyeless Dog", "stamina" => "Endurance", "boost" => "Montée d’adrénaline", "revive" => "Seconde chance", MatchOptions.TeleporterUpgradeId => "Téléporteur amélioré", _ => product.Name };
     private static string Description(ProductDefinition product) => product.Kind switch
     {
         ProductKind.Supplies => product.Outside ? "Une invocation envoyée à l’extérieur, dans la partie adverse." : "Une invocation envoyée dans l’installation adverse.",

@@ -953,7 +953,7 @@ internal sealed class GameRuntime : MonoBehaviour
             if (demon != null)
                 _voiceRelay.Send(VoicePacket.Create(
                     View!.Round, demon.playerClientId, Life(demon.playerClientId),
-                    demon.isPlayerDead ? -int.MaxValue : int.MinValue, new short[320]));
+                    demon.isPlayerDead ? -int.MaxValue : int.MinValue, new short[VoicePacket.Samples]));
         }
         var deadComms = DeadVoiceActive && player != null && player.isPlayerDead;
         // Playback is discarded when the round changes or the local player is not in dead comms.

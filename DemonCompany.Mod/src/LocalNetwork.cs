@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using DemonCompany.Shared.Contracts;
+using DemonCompany.Shared.Networking;
 using Unity.Netcode;
 
 namespace DemonCompany.Mod;
@@ -110,8 +111,8 @@ internal sealed class LocalNetwork : IDisposable
     {
         // Voice packets must be exactly 664 bytes. Any other length is dropped without being
         // read.
-        if (reader.Length != 664) return;
-        byte[] bytes = new byte[664];
+        if (reader.Length != VoicePacket.Size) return;
+        byte[] bytes = new byte[VoicePacket.Size];
         reader.ReadBytesSafe(ref bytes, bytes.Length);
         // The host takes voice from any client. A client plays only voice that was sent by the
         // server.

@@ -74,7 +74,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (Environment.GetCommandLineArgs().Contains("--dvd-ui-preview"))
             gameObject.AddComponent<MenuPreviewProbe>();
         if (_verboseLogging.Value)
-            Logger.LogInfo("Protocol 1; " +
+            Logger.LogInfo($"Protocol {ProtocolInfo.CurrentVersion}; " +
                 $"game {Application.version}; Unity {Application.unityVersion}; " +
                 $"game API {typeof(StartOfRound).FullName}; NGO {typeof(NetworkManager).FullName}");
     }

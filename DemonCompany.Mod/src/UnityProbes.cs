@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
+using DemonCompany.Shared;
 using DemonCompany.Shared.Contracts;
 using DemonCompany.Shared.Networking;
 using Unity.Netcode;
@@ -22,8 +23,8 @@ internal static class UnityNetworkProbe
             socket.Options.SetRequestHeader("Authorization", "Bearer " + options.Token.Value);
             await socket.ConnectAsync(new Uri(options.Coordinator.Value.TrimEnd('/') + "/ws/" + options.Team.Value), timeout.Token);
             var frame = Wire.Decode<ServerFrame>(await WebSocketWire.ReceiveAsync(socket, timeout.Token));
-            // The first frame must carry protocol 1 and this instance's configured match id.
-            if (frame.Protocol != 1 || frame.View?.MatchId != options.MatchId.Value) throw new InvalidDataException("Probe handshake mismatch.");
+            // The first frame must carry the current protocol and this instance's configured match id.
+            if (frame.Protocol != ProtocolInfo.CurrentVersion || frame.View?.MatchId != options.MatchId.Value) throw new InvalidDataException("Probe handshake mismatch.");
             await WebSocketWire.SendAsync(socket, "ping", timeout.Token);
             log.LogInfo("UNITY_WEBSOCKET_PROBE_OK protocol=" + frame.Protocol);
             socket.Abort();
