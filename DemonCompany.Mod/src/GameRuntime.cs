@@ -801,7 +801,7 @@ internal sealed class GameRuntime : MonoBehaviour
             .FirstOrDefault(p => p != null && p.playerClientId == id
                 && (p.isPlayerControlled || p.isPlayerDead));
         // Null means no such player is present.
-        return player == null ? null : (bool?)player.isPlayerDead;
+        return player == null ? null : player.isPlayerDead;
     }
 
     private static string MoonName(int id) =>

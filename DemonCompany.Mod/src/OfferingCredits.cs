@@ -43,7 +43,7 @@ internal sealed class OfferingCredits
         if (terminal.placeableObject.inUse && !terminal.terminalInUse) return;
 
         int current = firstMatch ? StartingTerminalCredits : terminal.groupCredits;
-        long offered = (long)current + pending;
+        long offered = current + pending;
         // The result never drops below current and never exceeds max(current, 10,000,000). For
         // example, 9,999,950 + 100 gives 10,000,000, and a balance already at 12,000,000 stays at
         // 12,000,000.
