@@ -342,9 +342,9 @@ internal sealed class DemonMenu : IDisposable
         // works offline and from either role.
         if (Button(new(264, 440, 370, 52), _state.IsDemon ? "Passer côté Crewmate · F7" : "Passer côté démon · F7", Tint(Green, .15f), Green, true)) _state.Send("dvd test switch");
         // Accepted values are 1 to 10 000. The field below allows at most 5 characters.
-        var itemValue = int.TryParse(_practiceItemValue, out var parsed) && parsed is >= 1 and <= 10_000;
+        var validItemValue = int.TryParse(_practiceItemValue, out var parsed) && parsed is >= 1 and <= 10_000;
         // Loot can be created only from the crewmate side.
-        if (Button(new(654, 440, 410, 52), "Créer du butin", Tint(Green, .15f), Green, !_state.IsDemon && itemValue)) _state.Send("dvd test item " + _practiceItemValue);
+        if (Button(new(654, 440, 410, 52), "Créer du butin", Tint(Green, .15f), Green, !_state.IsDemon && validItemValue)) _state.Send("dvd test item " + _practiceItemValue);
         RowText(new(264, 507, 170, 36), "VALEUR DU BUTIN", 12, Muted, true);
         var field = new Rect(438, 507, 120, 36);
         Fill(field, Ink, 7);
@@ -375,13 +375,13 @@ internal sealed class DemonMenu : IDisposable
     }
     private void Product(Rect card, ProductDefinition product)
     {
-        var invocation = product.Kind == ProductKind.Supplies;
+        var summon = product.Kind == ProductKind.Supplies;
         var permanent = product.Kind == ProductKind.TeleporterRetention;
-        var accent = invocation ? Orange : Green;
+        var accent = summon ? Orange : Green;
         Fill(card, Card, 10); Fill(new(card.x, card.y + 18, 3, 32), accent, 2);
-        var titleRow = new Rect(card.x + 19, card.y + 12, invocation ? 263 : 368, 34);
+        var titleRow = new Rect(card.x + 19, card.y + 12, summon ? 263 : 368, 34);
         RowText(titleRow, ProductName(product), 21, White, true);
-        if (invocation) Badge(new(card.x + 294, titleRow.center.y - 11.5f, 94, 23), product.Outside ? "EXTÉRIEUR" : "INTÉRIEUR", accent);
+        if (summon) Badge(new(card.x + 294, titleRow.center.y - 11.5f, 94, 23), product.Outside ? "EXTÉRIEUR" : "INTÉRIEUR", accent);
         Text(new(card.x + 19, card.y + 51, 365, 43), Description(product), 15, Muted, false, TextAnchor.UpperLeft, true);
         // Counts only this round's purchases of this product, which is what the per-round limit is
         // checked against.
@@ -392,7 +392,7 @@ internal sealed class DemonMenu : IDisposable
         var blocked = BlockReason(product, bought);
         // Only ally-targeted items append the target id. BlockReason returns null for them only
         // once a target is set.
-        if (Button(new(card.x + 157, footer.y, 231, footer.height), blocked ?? (invocation ? "Invoquer" : permanent ? "Améliorer" : "Acheter pour l’allié"), Tint(accent, .17f), accent, blocked == null, 14)) Send("dvd buy " + product.Id + (invocation || permanent ? "" : " " + _target), "Demande d’achat envoyée : " + ProductName(product));
+        if (Button(new(card.x + 157, footer.y, 231, footer.height), blocked ?? (summon ? "Invoquer" : permanent ? "Améliorer" : "Acheter pour l’allié"), Tint(accent, .17f), accent, blocked == null, 14)) Send("dvd buy " + product.Id + (summon || permanent ? "" : " " + _target), "Demande d’achat envoyée : " + ProductName(product));
     }
     /// <summary>
     /// Checks run in order and the first match becomes the button label. The owned-upgrade check
@@ -458,9 +458,9 @@ internal sealed class DemonMenu : IDisposable
             var dead = _state.IsDead(player.Id);
             // A null state means the player's status isn't known yet, which shows "EN ATTENTE".
             Badge(new(x + 18, y + 94, 125, 25), dead == true ? "HORS COMBAT" : dead == false ? "EN VIE" : "EN ATTENTE", dead == true ? Orange : Green);
-            var items = View.Upgrades.Where(upgrade => upgrade.Target == player.Id).ToList();
+            var upgrades = View.Upgrades.Where(upgrade => upgrade.Target == player.Id).ToList();
             // Every upgrade other than the permanent boost is labelled as active adrenaline.
-            Text(new(x + 18, y + 136, 370, 19), items.Count == 0 ? "Aucune amélioration active" : string.Join("  ·  ", items.Select(upgrade => upgrade.Kind == ProductKind.PermanentStamina ? "Endurance permanente" : "Adrénaline active")), 12, Muted);
+            Text(new(x + 18, y + 136, 370, 19), upgrades.Count == 0 ? "Aucune amélioration active" : string.Join("  ·  ", upgrades.Select(upgrade => upgrade.Kind == ProductKind.PermanentStamina ? "Endurance permanente" : "Adrénaline active")), 12, Muted);
         }
         GUI.EndScrollView();
     }

@@ -89,7 +89,7 @@ internal static class NativeLeverProbe
         control.Refresh();
         bool pulled = lever.leverHasBeenPulled;
         bool warned = lever.hasDisplayedTimeWarning;
-        bool left = StartOfRound.Instance.shipIsLeaving;
+        bool leaving = StartOfRound.Instance.shipIsLeaving;
         bool whir = StartOfRound.Instance.startGameWhir.isPlaying;
         lever.BeginHoldingInteractOnLever();
         lever.LeverAnimation();
@@ -98,7 +98,7 @@ internal static class NativeLeverProbe
         lever.EndGame();
         if (trigger.interactable || trigger.disabledHoverTip != NativeLeverControl.Hint ||
             lever.leverHasBeenPulled != pulled || lever.leverAnimatorObject.GetBool("pullLever") != pulled ||
-            lever.hasDisplayedTimeWarning != warned || StartOfRound.Instance.shipIsLeaving != left ||
+            lever.hasDisplayedTimeWarning != warned || StartOfRound.Instance.shipIsLeaving != leaving ||
             StartOfRound.Instance.startGameWhir.isPlaying != whir || !StartOfRound.Instance.inShipPhase)
             throw new InvalidOperationException("Disabled lever changed native launch/departure or animation state.");
         // Check the runtime hook directly, then restore the enabled state

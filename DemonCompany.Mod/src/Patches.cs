@@ -248,10 +248,10 @@ internal static class ShipTeleporterEquipmentPatch
     private static void Postfix(StartOfRound __instance)
     {
         if (GameRuntime.Instance?.ModeEnabled != true) return;
-        var shelves = __instance.unlockablesList.unlockables;
-        for (var number = 0; number < shelves.Count; number++)
+        var unlockables = __instance.unlockablesList.unlockables;
+        for (var number = 0; number < unlockables.Count; number++)
         {
-            var unlockable = shelves[number];
+            var unlockable = unlockables[number];
             if (unlockable.prefabObject == null) continue;
             var teleporter = unlockable.prefabObject.GetComponentInChildren<ShipTeleporter>();
             if (teleporter == null) continue;

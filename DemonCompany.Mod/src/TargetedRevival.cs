@@ -19,8 +19,8 @@ internal static class TargetedRevival
     /// </summary>
     public static void Apply(ulong target, bool server)
     {
-        var round = StartOfRound.Instance ?? throw new InvalidOperationException("Ship is unavailable for revival.");
-        var player = round.allPlayerScripts.FirstOrDefault(p => p != null && p.playerClientId == target)
+        var ship = StartOfRound.Instance ?? throw new InvalidOperationException("Ship is unavailable for revival.");
+        var player = ship.allPlayerScripts.FirstOrDefault(p => p != null && p.playerClientId == target)
             ?? throw new InvalidOperationException("Revival target disconnected.");
         // A living target is left alone, so a repeated call never increments livingPlayers twice.
         if (!player.isPlayerDead) return;
@@ -52,7 +52,7 @@ internal static class TargetedRevival
         player.DisablePlayerModel(player.gameObject, true, true);
         // The spawn slot is the client id modulo the slot count; for example, id 5 with 4 slots
         // uses slot 1.
-        player.TeleportPlayer(round.playerSpawnPositions[(int)target % round.playerSpawnPositions.Length].position,
+        player.TeleportPlayer(ship.playerSpawnPositions[(int)target % ship.playerSpawnPositions.Length].position,
             false, 0, false, true);
         player.playerBodyAnimator.SetBool("Limp", false);
         player.mapRadarDotAnimator.SetBool("dead", false);
@@ -62,8 +62,8 @@ internal static class TargetedRevival
             Object.Destroy(player.deadBody.gameObject);
             player.deadBody = null;
         }
-        round.livingPlayers++;
-        round.allPlayersDead = false;
+        ship.livingPlayers++;
+        ship.allPlayersDead = false;
         // Only the server may despawn network objects.
         if (server)
         {
@@ -79,8 +79,8 @@ internal static class TargetedRevival
         player.hasBegunSpectating = false;
         player.spectatedPlayerScript = null;
         player.thisPlayerModelArms.enabled = true;
-        round.SwitchCamera(player.gameplayCamera);
-        round.SetSpectateCameraToGameOverMode(false, player);
+        ship.SwitchCamera(player.gameplayCamera);
+        ship.SetSpectateCameraToGameOverMode(false, player);
         HUDManager.Instance.RemoveSpectateUI();
         HUDManager.Instance.HideHUD(false);
         HUDManager.Instance.UpdateHealthUI(100, false);

@@ -129,7 +129,7 @@ internal sealed class UnityLocalProbe : MonoBehaviour
         bool threeRounds = Environment.GetCommandLineArgs().Contains("--dvd-three-round-probe");
         // The three-round run gets 450 s and the single-round run gets 150 s.
         float deadline = Time.realtimeSinceStartup + (threeRounds ? 450 : 150);
-        bool ready = false; int pickedIndex = -1; bool launched = false; bool injected = false;
+        bool ready = false; int pickedMoon = -1; bool launched = false; bool injected = false;
         int observedRound = 0; int proofRound = 0; int leftRound = 0; int retainedRound = 0;
         float proofAt = 0; string probeEnemy = null;
         while (Time.realtimeSinceStartup < deadline)
@@ -144,7 +144,7 @@ internal sealed class UnityLocalProbe : MonoBehaviour
                 {
                     // A new round clears the per-round flags. A changed view round is what
                     // drives this.
-                    observedRound = view.Round; pickedIndex = -1; injected = launched = false; probeEnemy = null;
+                    observedRound = view.Round; pickedMoon = -1; injected = launched = false; probeEnemy = null;
                 }
                 if (threeRounds && view.Phase == MatchPhase.Finished && StartOfRound.Instance.inShipPhase)
                 {
@@ -157,10 +157,10 @@ internal sealed class UnityLocalProbe : MonoBehaviour
                 if (view.Phase == MatchPhase.Lobby && !ready) { runtime.TerminalCommand("dvd ready"); ready = true; }
                 if (view.Phase == MatchPhase.Selection && view.SelectionTeam == view.Team)
                 {
-                    int index = view.AvailableMoons.First();
+                    int moon = view.AvailableMoons.First();
                     // The command is resent only when the first available moon changes, not on
                     // every poll.
-                    if (index != pickedIndex) { runtime.TerminalCommand("dvd moon " + index); pickedIndex = index; }
+                    if (moon != pickedMoon) { runtime.TerminalCommand("dvd moon " + moon); pickedMoon = moon; }
                 }
                 // Only team A pulls the launch.
                 if (view.Phase == MatchPhase.Loading && view.CanLaunch && view.Team == "A" && !launched)
