@@ -154,7 +154,7 @@ internal sealed class GameRuntime : MonoBehaviour
         {
             // Each frame replaces the pending delivery set. Ids missing from the newest frame are
             // dropped even if never applied. For example, {a, b} followed by {b} leaves only b,
-            // and a frame with no deliveries clears them all. A rejected command during ReadyCheck
+            // and a frame with no deliveries clears them all. A rejected command during Lobby
             // unfreezes the roster so the demon can ready again.
             while (Coordinator is not null && Coordinator.Frames.TryDequeue(out var frame))
             {
@@ -168,7 +168,7 @@ internal sealed class GameRuntime : MonoBehaviour
             RegisterRoster(ship);
         }
         if (View is null) return;
-        // Once retention stops holding (phase left Shop, the round changed, or a fault), the kept
+        // Once retention stops holding (phase left Playing, the round changed, or a fault), the kept
         // scene is unloaded a single time. Any departure deferred while it was held is completed
         // only after that unload.
         if (_retainedReferenceRound > 0 && !ShouldRetainReference(_retainedReferenceRound))
@@ -219,7 +219,7 @@ internal sealed class GameRuntime : MonoBehaviour
             {
                 CollectOfferings(ship);
                 if (!ship.inShipPhase) _landed = true;
-                // RoundEnded needs a landing this round and no pending commands, plus either 3
+                // RoundFinished needs a landing this round and no pending commands, plus either 3
                 // seconds since departure or the ship back in orbit. The end-{round} event id
                 // keeps repeats from counting twice.
                 if (_landed && Coordinator.PendingCount == 0 &&
@@ -302,7 +302,7 @@ internal sealed class GameRuntime : MonoBehaviour
 
     private void RegisterRoster(StartOfRound ship)
     {
-        // The roster can change only before a view exists or during ReadyCheck, and never once the
+        // The roster can change only before a view exists or during Lobby, and never once the
         // demon has frozen it.
         if (Coordinator is null || _rosterFrozen || (View is not null && View.Phase != MatchPhase.Lobby)) return;
         var players = ship.allPlayerScripts.Where(p => p != null && (p.isPlayerControlled || p.isPlayerDead))
@@ -419,7 +419,7 @@ internal sealed class GameRuntime : MonoBehaviour
             case DeliveryKind.ConsumeOffering:
                 var item = FindObjectsOfType<GrabbableObject>().FirstOrDefault(item => ItemId(item) == delivery.ItemId);
                 // When the item is gone, the result depends on whether this host consumed it
-                // earlier in the round: ReferenceConsumed if it did, ReferenceRestoreFailed
+                // earlier in the round: OfferConsumed if it did, OfferCancelled
                 // otherwise.
                 if (item == null)
                 {
@@ -453,7 +453,7 @@ internal sealed class GameRuntime : MonoBehaviour
     }
 
     /// <summary>
-    /// Reference restores are acknowledged with the reference id, others with the delivery id.
+    /// Offering consumptions are acknowledged with the reference id, others with the delivery id.
     /// ack-{id} dedupes resends.
     /// </summary>
     private void Acknowledge(Delivery delivery) => Enqueue(delivery.Kind == DeliveryKind.ConsumeOffering ? CommandKind.OfferConsumed : CommandKind.DeliveryApplied, new CommandBody { ReferenceId = delivery.Kind == DeliveryKind.ConsumeOffering ? delivery.ReferenceId : delivery.Id }, "ack-" + delivery.Id);

@@ -60,7 +60,7 @@ internal sealed class GenerationService
 
     public void Tick()
     {
-        // Runs only on team A during planning, and stops after the first successful publish of the
+        // Runs only on team A while Loading, and stops after the first successful publish of the
         // round.
         if (_published || !Ready || _runtime.View == null || _runtime.Team != "A" || _runtime.View.Phase != MatchPhase.Loading) return;
         var round = RoundManager.Instance;

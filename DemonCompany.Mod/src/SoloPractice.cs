@@ -18,7 +18,7 @@ namespace DemonCompany.Mod;
 
 /// <summary>
 /// Offline session backed by a local engine. Team A holds the player and a placeholder id, starting
-/// in the recovery phase with round 1 already launched.
+/// in the Playing phase with round 1 already launched.
 /// </summary>
 internal sealed class SoloPractice
 {
