@@ -43,8 +43,7 @@ internal sealed class UnityLocalProbe : MonoBehaviour
     private System.Collections.IEnumerator Start()
     {
         GameRuntime.Instance?.Log.LogInfo("UNITY_LOCAL_PROBE_BEGIN");
-        var initialize = UnityEngine.SceneManagement.SceneManager.LoadSceneAsync("InitSceneLANMode");
-        yield return initialize;
+        yield return UnityEngine.SceneManagement.SceneManager.LoadSceneAsync("InitSceneLANMode");
         yield return new WaitForSecondsRealtime(2);
         var game = GameNetworkManager.Instance;
         if (game == null || !game.disableSteam) { Fail("Native LAN scene did not initialize."); yield break; }
